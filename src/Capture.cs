@@ -78,4 +78,21 @@ namespace CaptureTheFlag
             Ui.Toast(message);
         }
     }
+
+    /// <summary>
+    /// Shift+Use on a team chest asks the host to score a carried flag of the other team, instead
+    /// of opening the chest.
+    /// </summary>
+    [HarmonyLib.HarmonyPatch(typeof(Container), "Interact")]
+    internal static class ShiftUsePatch
+    {
+        private static bool Prefix(Container __instance, bool alt, ref bool __result)
+        {
+            var piece = alt ? __instance.GetComponent<TeamChestPiece>() : null;
+            if (piece == null) return true;
+            Capture.Request(piece.Side);
+            __result = true;
+            return false;
+        }
+    }
 }

@@ -73,18 +73,7 @@ namespace CaptureTheFlag
             // We own the chest: write it directly.
             if (owner == my)
             {
-                var container = TeamChests.FindLoaded(side);
-                var view = container != null ? container.GetComponent<ZNetView>() : null;
-                // The loaded container is used only if its view is valid and backed by the same
-                // ZDO that WorldOps found. Otherwise the stored data is edited through Direct.
-                if (view != null && view.IsValid() && view.GetZDO() == chestZdo && container.GetInventory() != null)
-                {
-                    var failedNow = new List<string>();
-                    TeamChests.Apply(container.GetInventory(), remove, add, failedNow);
-                    if (failedNow.Count > 0 && onFailed != null) onFailed(failedNow);
-                    return;
-                }
-                Direct(side, chestZdo, remove, add, onFailed);
+                Owned(side, chestZdo, remove, add, onFailed);
                 return;
             }
 
@@ -121,6 +110,22 @@ namespace CaptureTheFlag
             Direct(side, chestZdo, remove, add, onFailed);
         }
 
+        private static void Owned(Side side, ZDO chestZdo, List<string> remove, List<KeyValuePair<string, Kind>> add, Action<List<string>> onFailed)
+        {
+            var container = TeamChests.FindLoaded(side);
+            var view = container != null ? container.GetComponent<ZNetView>() : null;
+            // The loaded container is used only if its view is valid and backed by the same
+            // ZDO that WorldOps found. Otherwise the stored data is edited through Direct.
+            if (view != null && view.IsValid() && view.GetZDO() == chestZdo && container.GetInventory() != null)
+            {
+                var failedNow = new List<string>();
+                TeamChests.Apply(container.GetInventory(), remove, add, failedNow);
+                if (failedNow.Count > 0 && onFailed != null) onFailed(failedNow);
+                return;
+            }
+            Direct(side, chestZdo, remove, add, onFailed);
+        }
+
         /// <summary>
         /// Re-finds the chest when given null or an invalid ZDO, as the retry paths do. It claims
         /// ownership before reading, applying and writing, so this machine owns the data it writes.
@@ -149,6 +154,30 @@ namespace CaptureTheFlag
             var ids = new List<string>();
             foreach (var e in add) ids.Add(e.Key);
             onFailed(ids);
+        }
+
+        // The chest's owner: apply an edit the host asked for, and answer in OnEditDone's layout.
+        // A machine that does not own the chest answers that it could not do it.
+        internal static void OnEdit(long sender, ZPackage p)
+        {
+            int opId = p.ReadInt();
+            ZDO chestZdo = ZDOMan.instance.GetZDO(p.ReadZDOID());
+            var side = (Side)p.ReadByte();
+            var remove = new List<string>();
+            for (int n = p.ReadInt(); n > 0; n--) remove.Add(p.ReadString());
+            var add = new List<KeyValuePair<string, Kind>>();
+            for (int n = p.ReadInt(); n > 0; n--) add.Add(new KeyValuePair<string, Kind>(p.ReadString(), (Kind)p.ReadByte()));
+
+            bool ok = chestZdo != null && chestZdo.IsOwner();
+            var failed = new List<string>();
+            if (ok) Owned(side, chestZdo, remove, add, failed.AddRange);
+
+            var reply = new ZPackage();
+            reply.Write(opId);
+            reply.Write(ok);
+            reply.Write(failed.Count);
+            foreach (var id in failed) reply.Write(id);
+            Net.ToPeer(sender, Ids.RpcChestEditDone, reply);
         }
 
         // Host: the owner of a chest reports back on an edit we asked for.

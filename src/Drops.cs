@@ -153,7 +153,7 @@ namespace CaptureTheFlag
             }
 
             // Held, but by us: fine, the inventory will carry it.
-            return iv.State != ItemState.Held || Player.m_localPlayer == null || iv.Holder != Player.m_localPlayer.GetPlayerID();
+            return iv.State != ItemState.Carried || Player.m_localPlayer == null || iv.Holder != Player.m_localPlayer.GetPlayerID();
         }
 
         // Destroy the tracked ground flags with these ids, claiming ownership

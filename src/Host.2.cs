@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
+using UnityEngine;
 
 namespace CaptureTheFlag;
 
@@ -49,6 +50,51 @@ internal static class WorldSavePatch
         {
             Host.Save();
         }
+    }
+}
+
+/// <summary>
+/// The hammer never builds a team chest itself: the request goes to the host, which places the
+/// chest or refuses.
+/// </summary>
+[HarmonyPatch(typeof(Player), "PlacePiece")]
+internal static class PlaceChestPatch
+{
+    private static bool Prefix(Piece piece, Vector3 pos, Quaternion rot, ref bool __result)
+    {
+        TeamChestPiece chest = piece != null ? piece.GetComponent<TeamChestPiece>() : null;
+        if (chest == null)
+        {
+            return true;
+        }
+
+        ZPackage p = new ZPackage();
+        p.Write((byte)chest.Side);
+        p.Write(pos);
+        p.Write(rot);
+        Net.ToHost(Ids.RpcPlaceChest, p);
+        __result = false;
+        return false;
+    }
+}
+
+/// <summary>Likewise, removing a team chest with the hammer is the host's to do.</summary>
+[HarmonyPatch(typeof(Player), "RemovePiece")]
+internal static class RemoveChestPatch
+{
+    private static bool Prefix(Piece piece, ref bool __result)
+    {
+        TeamChestPiece chest = piece != null ? piece.GetComponent<TeamChestPiece>() : null;
+        if (chest == null)
+        {
+            return true;
+        }
+
+        ZPackage p = new ZPackage();
+        p.Write((byte)chest.Side);
+        Net.ToHost(Ids.RpcRemoveChest, p);
+        __result = false;
+        return false;
     }
 }
 

@@ -7,19 +7,6 @@ using UnityEngine;
 
 namespace CaptureTheFlag
 {
-    internal enum Kind : byte
-    {
-        RedFlag = 0,
-        BlueFlag = 1,
-        Brass = 2,
-        Silver = 3,
-        Bronze = 4,
-        /// <summary>
-        /// 255 lies outside the tracked kinds and marks items the watcher skips.
-        /// </summary>
-        None = 255,
-    }
-
     internal enum Side : byte
     {
         Red = 0,
@@ -39,14 +26,6 @@ namespace CaptureTheFlag
         public bool Exists;
         public Vector3 Pos;
         public Quaternion Rot;
-    }
-
-    // 0 = carried by a player, 1 = on the ground, 2 = banked directly to a team chest.
-    internal enum ItemState : byte
-    {
-        Carried = 0,
-        Ground = 1,
-        InTeamChest = 2,
     }
 
     // Reports a client sends to the host.

@@ -816,4 +816,25 @@ namespace CaptureTheFlag
             Watcher.ShuttingDown = true;
         }
     }
+
+    [HarmonyPatch(typeof(Inventory), "Changed")]
+    internal static class InventoryChangedPatch
+    {
+        private static void Postfix(Inventory __instance)
+        {
+            Watcher.MarkDirty(__instance);
+        }
+    }
+
+    [HarmonyPatch(typeof(Inventory), "Load")]
+    internal static class InventoryLoadPatch
+    {
+        /// <summary>
+        /// Runs after the load's own change, so the fresh snapshot replaces the dirty mark.
+        /// </summary>
+        private static void Postfix(Inventory __instance)
+        {
+            Watcher.OnLoaded(__instance);
+        }
+    }
 }

@@ -1,0 +1,39 @@
+// Loads the plug-in once per test process, as the mod loader does, and gives each test its own
+// folder for stand-in worlds. Tests run one at a time: the mod keeps static state, which leaving
+// a world resets.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using CaptureTheFlag;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public abstract class WorldTest : IDisposable
+{
+    protected readonly string Dir = Directory.CreateTempSubdirectory("ctf-test").FullName;
+
+    static WorldTest()
+    {
+        Paths.ConfigPath = Directory.CreateTempSubdirectory("ctf-config").FullName;
+        Chainloader.Load(typeof(Plugin).Assembly);
+    }
+
+    protected string WorldFile => Path.Combine(Dir, "world.db");
+
+    /// <summary>Starts a world as the example does and runs it until the mod has settled.</summary>
+    protected Player Start(bool server = true, bool admin = true)
+    {
+        Player player = World.Start(WorldFile, server, admin);
+        Engine.Run(0.5f);
+        return player;
+    }
+
+    public void Dispose()
+    {
+        if (ZNet.instance != null) World.Stop(false);
+        Directory.Delete(Dir, true);
+    }
+}
