@@ -14,12 +14,17 @@ using Xunit;
 public abstract class WorldTest : IDisposable
 {
     protected readonly string Dir = Directory.CreateTempSubdirectory("ctf-test").FullName;
+    /// <summary>What was logged during the test.</summary>
+    protected readonly StringWriter Log = new StringWriter();
+    private readonly TextWriter _console = Console.Out;
 
     static WorldTest()
     {
         Paths.ConfigPath = Directory.CreateTempSubdirectory("ctf-config").FullName;
         Chainloader.Load(typeof(Plugin).Assembly);
     }
+
+    protected WorldTest() => Console.SetOut(Log);
 
     protected string WorldFile => Path.Combine(Dir, "world.db");
 
@@ -34,6 +39,7 @@ public abstract class WorldTest : IDisposable
     public void Dispose()
     {
         if (ZNet.instance != null) World.Stop(false);
+        Console.SetOut(_console);
         Directory.Delete(Dir, true);
     }
 }
