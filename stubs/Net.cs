@@ -376,17 +376,17 @@ public class ZRoutedRpc
     {
         long self = ZNet.GetUID();
         byte[] data = package.GetArray();
-        if (target == self || target == Everybody) Receive(self, method, new ZPackage(data));
+        if (target == self || target == Everybody) Receive(self, method, package);
         if (target == self) return;
         if (!ZNet.instance.IsServer()) Sent.Add(new Call(target == Everybody ? Everybody : target, method, data));
         else if (target != Everybody) Sent.Add(new Call(target, method, data));
         else foreach (ZNetPeer p in ZNet.instance.GetPeers()) Sent.Add(new Call(p.m_uid, method, data));
     }
 
-    /// <summary>A routed call arrives here from a peer.</summary>
+    /// <summary>A routed call arrives here from a peer: the handler reads what was written.</summary>
     public void Receive(long sender, string method, ZPackage package)
     {
-        if (_handlers.TryGetValue(method, out Action<long, ZPackage> handler)) handler(sender, package);
+        if (_handlers.TryGetValue(method, out Action<long, ZPackage> handler)) handler(sender, new ZPackage(package.GetArray()));
     }
 }
 

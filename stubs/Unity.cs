@@ -33,6 +33,13 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Engine.Destroy(obj);
 
+        public static T[] FindObjectsOfType<T>() where T : Component
+        {
+            List<T> found = new List<T>();
+            foreach (GameObject go in Engine.Roots) found.AddRange(go.GetComponentsInChildren<T>());
+            return found.ToArray();
+        }
+
         public static void DontDestroyOnLoad(Object obj)
         {
             if (obj is GameObject go) go.m_keep = true;
