@@ -1,6 +1,5 @@
 using System.Linq;
 using CaptureTheFlag;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -68,8 +67,7 @@ public class AdminTests : WorldTest
     public void The_admin_key_opens_the_panel_whose_buttons_reach_the_host()
     {
         Player player = Start();
-        player.PlacePiece(Hammer(Ids.RedChest), RedSpot, Quaternion.identity);
-        Engine.Run(0.5f);
+        BuildChest(Side.Red, RedSpot);
 
         ZInput.Press(KeyCode.F8);
         Engine.Frame(0.05f);
@@ -117,12 +115,11 @@ public class AdminTests : WorldTest
     [Fact]
     public void A_flag_is_added_only_to_a_team_chest_that_exists_and_has_room()
     {
-        Player player = Start();
+        Start();
         Admin.Request(AdminOp.AddFlag, Side.Red, 0);
         Assert.Equal("The Red Team Chest doesn't exist. Build it first.", Messages.Last());
 
-        player.PlacePiece(Hammer(Ids.RedChest), RedSpot, Quaternion.identity);
-        Engine.Run(0.5f);
+        BuildChest(Side.Red, RedSpot);
         Inventory inv = TeamChests.FindLoaded(Side.Red).GetInventory();
         while (inv.GetEmptySlots() > 0) inv.AddItem(Vanilla("CapeLinen"));
         Admin.Request(AdminOp.AddFlag, Side.Red, 0);
@@ -134,8 +131,7 @@ public class AdminTests : WorldTest
     public void A_reset_removes_Hildir_chests_and_leaves_a_flag_whose_home_chest_is_missing()
     {
         Player player = Start();
-        player.PlacePiece(Hammer(Ids.BlueChest), BlueSpot, Quaternion.identity);
-        Engine.Run(0.5f);
+        BuildChest(Side.Blue, BlueSpot);
         Admin.Request(AdminOp.AddFlag, Side.Blue, 0);
         Engine.Run(0.5f);
         player.RemovePiece(TeamChests.FindLoaded(Side.Blue).GetComponent<Piece>());
@@ -149,20 +145,6 @@ public class AdminTests : WorldTest
         Assert.Equal(ItemState.Ground, Host.L.Items.Values.Single().State);
         Assert.DoesNotContain(Object.FindObjectsOfType<ItemDrop>(), d => ItemIds.KindOf(d.m_itemData) == Kind.Brass);
     }
-
-    private static System.Collections.Generic.List<string> Messages => MessageHud.instance.m_messages;
-
-    /// <summary>A game item without an id, as the game makes one.</summary>
-    private static ItemDrop.ItemData Vanilla(string prefab)
-    {
-        GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
-        ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = go;
-        return item;
-    }
-
-    private static Piece Hammer(string name) =>
-        PieceManager.Instance.GetPieceTable("Hammer").m_pieces.First(p => p.name == name).GetComponent<Piece>();
 
     private static void Panel(string button, string delta = null)
     {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using CaptureTheFlag;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -10,10 +9,8 @@ public class RecordTests : WorldTest
     [Fact]
     public void A_change_is_saved_with_the_world_and_loaded_at_the_next_start()
     {
-        Player player = Start();
-        Piece red = PieceManager.Instance.GetPieceTable("Hammer").m_pieces.First(p => p.name == Ids.RedChest).GetComponent<Piece>();
-        player.PlacePiece(red, new Vector3(10f, 0f, 10f), Quaternion.identity);
-        Engine.Run(0.5f);
+        Start();
+        BuildChest(Side.Red, new Vector3(10f, 0f, 10f));
         Admin.Request(AdminOp.Adjust, Side.Red, 5);
         Admin.Request(AdminOp.AddFlag, Side.Red, 0);
         Engine.Run(0.5f);

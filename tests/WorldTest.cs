@@ -2,10 +2,13 @@
 // folder for stand-in worlds. Tests run one at a time: the mod keeps static state, which leaving
 // a world resets.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using CaptureTheFlag;
+using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -34,6 +37,28 @@ public abstract class WorldTest : IDisposable
         Player player = World.Start(WorldFile, server, admin);
         Engine.Run(0.5f);
         return player;
+    }
+
+    protected static List<string> Messages => MessageHud.instance.m_messages;
+
+    protected static Piece Hammer(string name) =>
+        PieceManager.Instance.GetPieceTable("Hammer").m_pieces.First(p => p.name == name).GetComponent<Piece>();
+
+    /// <summary>A game item without an id, as the game makes one.</summary>
+    protected static ItemDrop.ItemData Vanilla(string prefab)
+    {
+        GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+        ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = go;
+        return item;
+    }
+
+    /// <summary>Builds a team chest as an admin does and waits for it.</summary>
+    private protected static Container BuildChest(Side side, Vector3 at)
+    {
+        Player.m_localPlayer.PlacePiece(Hammer(Ids.ChestPrefab(side)), at, Quaternion.identity);
+        Engine.Run(0.5f);
+        return TeamChests.FindLoaded(side);
     }
 
     public void Dispose()
