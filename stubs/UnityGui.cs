@@ -58,8 +58,9 @@ namespace UnityEngine
 
     public static class GUI
     {
-        /// <summary>What the last OnGUI pass drew, as a player would read it.</summary>
+        /// <summary>What the last OnGUI pass drew, as a player would read it, and where on the screen.</summary>
         public static readonly List<string> Drawn = new List<string>();
+        public static readonly List<Rect> DrawnAt = new List<Rect>();
         private static readonly List<string> Clicks = new List<string>();
         private static readonly List<string> Typed = new List<string>();
         private static List<string> _clicksNow = new List<string>();
@@ -77,6 +78,7 @@ namespace UnityEngine
         internal static void BeginPass()
         {
             Drawn.Clear();
+            DrawnAt.Clear();
             _clicksNow = new List<string>(Clicks);
             _typedNow = new List<string>(Typed);
             Clicks.Clear();
@@ -85,12 +87,22 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture2D image) { }
 
-        public static void Label(Rect position, string text, GUIStyle style = null) =>
-            Drawn.Add(style != null && style.richText ? Regex.Replace(text, "<[^>]+>", "") : text);
+        public static void Label(Rect position, string text, GUIStyle style = null)
+        {
+            Vector3 s = matrix.scale;
+            Draw(style != null && style.richText ? Regex.Replace(text, "<[^>]+>", "") : text,
+                new Rect(position.x * s.x, position.y * s.y, position.width * s.x, position.height * s.y));
+        }
+
+        private static void Draw(string text, Rect at)
+        {
+            Drawn.Add(text);
+            DrawnAt.Add(at);
+        }
 
         internal static bool Button(string text)
         {
-            Drawn.Add("[" + text + "]");
+            Draw("[" + text + "]", default);
             return _clicksNow.Remove(text);
         }
 
@@ -101,7 +113,7 @@ namespace UnityEngine
                 text = _typedNow[0];
                 _typedNow.RemoveAt(0);
             }
-            Drawn.Add("[" + text + "]");
+            Draw("[" + text + "]", default);
             return text;
         }
     }
