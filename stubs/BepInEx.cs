@@ -14,14 +14,10 @@ namespace BepInEx
     public class BepInPlugin : Attribute
     {
         public string GUID { get; }
-        public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
-            Name = name;
-            Version = version;
         }
     }
 
@@ -86,7 +82,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public event EventHandler SettingChanged;
 
         public T Value
         {
@@ -95,7 +90,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 File.OnChanged(this);
             }
         }

@@ -12,7 +12,6 @@ namespace Jotunn
     public static class Logger
     {
         public static void LogInfo(object data) => Console.WriteLine("[Info   : Capture the Flag] " + data);
-        public static void LogWarning(object data) => Console.WriteLine("[Warning: Capture the Flag] " + data);
         public static void LogError(object data) => Console.WriteLine("[Error  : Capture the Flag] " + data);
     }
 }
@@ -67,19 +66,18 @@ namespace Jotunn.Entities
     public class CustomPiece
     {
         public GameObject PiecePrefab { get; }
-        public Piece Piece { get; }
         public PieceConfig Config { get; }
 
         public CustomPiece(string name, string basePrefabName, PieceConfig config)
         {
             PiecePrefab = Managers.PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
-            Piece = PiecePrefab.GetComponent<Piece>();
             Config = config;
-            Piece.m_name = config.Name;
-            Piece.m_description = config.Description;
-            Piece.m_category = config.Category;
-            Piece.m_enabled = config.Enabled;
-            Piece.m_icon = config.Icon;
+            Piece piece = PiecePrefab.GetComponent<Piece>();
+            piece.m_name = config.Name;
+            piece.m_description = config.Description;
+            piece.m_category = config.Category;
+            piece.m_enabled = config.Enabled;
+            piece.m_icon = config.Icon;
         }
     }
 }

@@ -101,7 +101,7 @@ public static class ZDOVars
 
 public class ZDO
 {
-    public enum ObjectType : byte { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType : byte { Default }
 
     public ZDOID m_uid;
     private int _prefab;
@@ -246,7 +246,6 @@ public class ZNetPeer
 {
     public long m_uid;
     public long m_playerID;
-    public string m_playerName;
     public ZDOID m_characterID;
 }
 
@@ -259,7 +258,6 @@ public class ZNet : MonoBehaviour
 
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
         public UserInfo m_userInfo;
     }
@@ -299,14 +297,14 @@ public class ZNet : MonoBehaviour
     /// A stand-in remote peer joins: its character stands at pos, and an admin is on the server's
     /// admin list. On a client, the server itself is added this way.
     /// </summary>
-    public ZNetPeer AddPeer(long uid, long playerId, string name, Vector3 pos, bool admin = false)
+    public ZNetPeer AddPeer(long uid, long playerId, Vector3 pos, bool admin = false)
     {
         ZDO character = ZDOMan.instance.CreateNewZDO(pos, "Player".GetStableHashCode());
         character.SetOwner(uid);
-        ZNetPeer peer = new ZNetPeer { m_uid = uid, m_playerID = playerId, m_playerName = name, m_characterID = character.m_uid };
+        ZNetPeer peer = new ZNetPeer { m_uid = uid, m_playerID = playerId, m_characterID = character.m_uid };
         _peers.Add(peer);
         Splatform.PlatformUserID id = new Splatform.PlatformUserID("Steam_" + playerId);
-        _players.Add(new PlayerInfo { m_name = name, m_characterID = character.m_uid, m_userInfo = new UserInfo { m_id = id } });
+        _players.Add(new PlayerInfo { m_characterID = character.m_uid, m_userInfo = new UserInfo { m_id = id } });
         if (admin) _admins.Add(id);
         return peer;
     }

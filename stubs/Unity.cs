@@ -54,8 +54,7 @@ namespace UnityEngine
         internal bool m_prefab;
         internal bool m_keep;
         public Transform transform { get; }
-        public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && !m_prefab && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => !m_prefab;
 
         public GameObject(string name = "GameObject") : this(name, false) { }
 
@@ -67,8 +66,6 @@ namespace UnityEngine
             m_components.Add(transform);
             if (!prefab) Engine.Roots.Add(this);
         }
-
-        public void SetActive(bool value) => activeSelf = value;
 
         public T GetComponent<T>() where T : class
         {
@@ -90,15 +87,14 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
         {
             List<T> found = new List<T>();
-            Collect(this, found, includeInactive);
+            Collect(this, found);
             return found.ToArray();
         }
 
-        private static void Collect<T>(GameObject go, List<T> found, bool includeInactive) where T : class
+        private static void Collect<T>(GameObject go, List<T> found) where T : class
         {
-            if (!includeInactive && !go.activeSelf) return;
             foreach (Component c in go.m_components) if (c is T t) found.Add(t);
-            foreach (Transform child in go.transform.m_children) Collect(child.gameObject, found, includeInactive);
+            foreach (Transform child in go.transform.m_children) Collect(child.gameObject, found);
         }
 
         public T GetComponentInParent<T>() where T : class
@@ -146,12 +142,7 @@ namespace UnityEngine
         internal bool m_started;
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class Transform : Component
     {
@@ -244,7 +235,7 @@ namespace UnityEngine
             List<MonoBehaviour> all = new List<MonoBehaviour>();
             foreach (GameObject go in Roots.ToArray())
                 if (go.activeInHierarchy) all.AddRange(go.GetComponentsInChildren<MonoBehaviour>());
-            return all.FindAll(b => b.enabled);
+            return all;
         }
 
         internal static void Awake(Component c)
@@ -325,7 +316,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -333,7 +324,7 @@ namespace UnityEngine
         public static bool visible { get; set; }
     }
 
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, E = 101, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, LeftShift = 304 }
+    public enum KeyCode { None = 0, F8 = 289 }
 
     public static class Random
     {
@@ -395,7 +386,6 @@ namespace UnityEngine
         public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
-        public override string ToString() => ToString("F2");
         public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", "
             + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
@@ -452,7 +442,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float yMax => y + height;
-        public override string ToString() => "(x:" + x + ", y:" + y + ", width:" + width + ", height:" + height + ")";
     }
 
     public struct Matrix4x4
@@ -465,7 +454,7 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp }
 
     public class Texture2D : Object
     {
@@ -483,17 +472,15 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => _pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 
     public class Material : Object

@@ -7,8 +7,8 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextAnchor { UpperLeft }
+    public enum TextClipping { Clip }
 
     public class GUIContent
     {

@@ -5,9 +5,6 @@ using Xunit;
 
 public class AdminTests : WorldTest
 {
-    private static readonly Vector3 RedSpot = new Vector3(10f, 0f, 10f);
-    private static readonly Vector3 BlueSpot = new Vector3(-10f, 0f, 10f);
-
     [Fact]
     public void An_admin_builds_a_team_chest_with_the_hammer_and_removes_it_with_its_contents()
     {
@@ -36,8 +33,8 @@ public class AdminTests : WorldTest
     public void Only_admins_build_and_remove_team_chests_and_a_second_one_is_refused()
     {
         Start();
-        ZNet.instance.AddPeer(300, 3, "Guest", RedSpot);
-        ZNet.instance.AddPeer(400, 4, "Helper", RedSpot, admin: true);
+        ZNet.instance.AddPeer(300, 3, RedSpot);
+        ZNet.instance.AddPeer(400, 4, RedSpot, admin: true);
 
         Assert.Equal("Only a server admin can build a team chest.", Ask(300, Ids.RpcPlaceChest, Side.Red, RedSpot));
         Assert.Equal("Red Team Chest placed.", Ask(400, Ids.RpcPlaceChest, Side.Red, RedSpot));

@@ -5,8 +5,6 @@ using Xunit;
 
 public class BossTests : WorldTest
 {
-    private static readonly Vector3 RedSpot = new Vector3(10f, 0f, 10f);
-
     [Fact]
     public void A_trophy_mounted_on_a_boss_stone_near_the_start_drops_one_brass_Hildir_chest()
     {
@@ -70,10 +68,7 @@ public class BossTests : WorldTest
     [Fact]
     public void An_edit_of_a_chest_another_peer_owns_is_asked_of_it_and_redone_here_after_five_silent_seconds()
     {
-        Start();
-        Container red = BuildChest(Side.Red, RedSpot);
-        ZNet.instance.AddPeer(300, 3, "Guest", RedSpot);
-        red.GetComponent<ZNetView>().GetZDO().SetOwner(300);
+        Container red = ChestOfGuest();
 
         Admin.Request(AdminOp.AddFlag, Side.Red, 0);
         ZPackage ask = ZRoutedRpc.instance.Sent.Last(c => c.Target == 300 && c.Method == Ids.RpcChestEdit).Package;
@@ -95,10 +90,7 @@ public class BossTests : WorldTest
     [Fact]
     public void A_refused_edit_is_redone_here_and_ids_the_owner_could_not_add_go_beside_the_chest()
     {
-        Start();
-        Container red = BuildChest(Side.Red, RedSpot);
-        ZNet.instance.AddPeer(300, 3, "Guest", RedSpot);
-        red.GetComponent<ZNetView>().GetZDO().SetOwner(300);
+        Container red = ChestOfGuest();
 
         Admin.Request(AdminOp.AddFlag, Side.Red, 0);
         Done(LastOp(), false);
@@ -163,6 +155,16 @@ public class BossTests : WorldTest
         Engine.Run(0.1f);
         Assert.True(stand.UseItem(Player.m_localPlayer, item));
         Engine.Run(0.2f);
+    }
+
+    /// <summary>A world whose Red Team Chest Guest (peer 300) owns.</summary>
+    private Container ChestOfGuest()
+    {
+        Start();
+        Container red = BuildChest(Side.Red, RedSpot);
+        ZNet.instance.AddPeer(300, 3, RedSpot);
+        red.GetComponent<ZNetView>().GetZDO().SetOwner(300);
+        return red;
     }
 
     private static int LastOp() => ZRoutedRpc.instance.Sent.Last(c => c.Method == Ids.RpcChestEdit).Package.ReadInt();

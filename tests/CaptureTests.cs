@@ -7,9 +7,6 @@ using Xunit;
 
 public class CaptureTests : WorldTest
 {
-    private static readonly Vector3 RedSpot = new Vector3(10f, 0f, 10f);
-    private static readonly Vector3 BlueSpot = new Vector3(-10f, 0f, 10f);
-
     [Fact]
     public void Shift_using_the_other_teams_chest_with_its_flag_scores_and_sends_the_flag_home()
     {
@@ -39,14 +36,9 @@ public class CaptureTests : WorldTest
     {
         Start();
         BuildChest(Side.Blue, BlueSpot);
-        ZNetPeer peer = ZNet.instance.AddPeer(300, 3, "Guest", BlueSpot);
+        ZNetPeer peer = ZNet.instance.AddPeer(300, 3, BlueSpot);
         Assert.Equal("Capture failed: the host doesn't know you yet. Try again.", Capture("r", Side.Blue));
-        ZPackage hello = new ZPackage();
-        hello.Write(3L);
-        hello.Write("Guest");
-        hello.Write(0);
-        hello.Write(0);
-        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, hello);
+        GuestHello(NoItems);
         Host.L.Items["r"] = new TrackedItem { Id = "r", Kind = Kind.RedFlag, State = ItemState.Carried, Holder = 3 };
         Host.L.Items["b"] = new TrackedItem { Id = "b", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3 };
         Host.L.Items["x"] = new TrackedItem { Id = "x", Kind = Kind.RedFlag, State = ItemState.Carried, Holder = 9 };
@@ -94,7 +86,7 @@ public class CaptureTests : WorldTest
     public void Values_and_weights_come_from_the_config_file_and_a_change_on_the_host_reaches_everyone()
     {
         Start();
-        ZNet.instance.AddPeer(300, 3, "Guest", Vector3.zero);
+        ZNet.instance.AddPeer(300, 3, Vector3.zero);
         Assert.Equal(50f, Weight(Ids.RedFlag));
         Assert.Equal(30f, Weight(Ids.Brass));
         string file = Plugin.Instance.Config.ConfigFilePath;
@@ -123,9 +115,12 @@ public class CaptureTests : WorldTest
     }
 
     [Fact]
-    public void A_client_applies_the_weights_the_host_sends()
+    public void A_client_applies_the_weights_the_host_sends_to_its_items_and_its_players_load()
     {
-        Start(server: false);
+        Player player = Start(server: false);
+        Gate.Bypass++;
+        player.GetInventory().AddItem(ItemIds.Make(Kind.RedFlag, "a"));
+        Gate.Bypass--;
         ScoreValues values = new ScoreValues { RedWeight = 3f, BlueWeight = 4f, BrassWeight = 5f, SilverWeight = 6f, BronzeWeight = 8f };
         ZPackage state = new ZPackage();
         values.Write(state);
@@ -139,6 +134,7 @@ public class CaptureTests : WorldTest
         {
             ZRoutedRpc.instance.Receive(World.ServerUid, Ids.RpcState, state);
             Assert.Equal((3f, 4f, 6f), (Weight(Ids.RedFlag), Weight(Ids.BlueFlag), Weight(Ids.Silver)));
+            Assert.Equal(3f, player.GetInventory().GetTotalWeight());
         }
         finally
         {

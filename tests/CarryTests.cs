@@ -6,19 +6,16 @@ using Xunit;
 
 public class CarryTests : WorldTest
 {
-    private static readonly Vector3 RedSpot = new Vector3(10f, 0f, 10f);
-    private static readonly Vector3 BlueSpot = new Vector3(-10f, 0f, 10f);
-
     [Fact]
     public void A_joining_player_is_reconciled_with_the_record_and_sent_state_and_items()
     {
         Start();
-        ZNet.instance.AddPeer(300, 3, "Guest", new Vector3(30f, 0f, 0f));
+        ZNet.instance.AddPeer(300, 3, new Vector3(30f, 0f, 0f));
         Record("taken", Kind.RedFlag, 9);
         Record("kept", Kind.BlueFlag, 3);
         Record("lost", Kind.BlueFlag, 3).Pos = new Vector3(40f, 0f, 0f);
 
-        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, Hello(3, "Guest", new[] { ("taken", Kind.RedFlag), ("kept", Kind.BlueFlag) }));
+        GuestHello(new[] { ("taken", Kind.RedFlag), ("kept", Kind.BlueFlag) });
         Engine.Run(0.5f);
 
         List<ZRoutedRpc.Call> sent = ZRoutedRpc.instance.Sent.Where(c => c.Target == 300).ToList();
@@ -34,12 +31,12 @@ public class CarryTests : WorldTest
     public void A_Hildir_chest_held_from_before_2_0_is_registered_unless_the_match_was_reset_since()
     {
         Start();
-        ZNet.instance.AddPeer(300, 3, "Guest", Vector3.zero);
-        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, Hello(3, "Guest", NoItems, ("old", Kind.Silver)));
+        ZNet.instance.AddPeer(300, 3, Vector3.zero);
+        GuestHello(NoItems, ("old", Kind.Silver));
         Assert.Equal((ItemState.Carried, 3L), (Host.L.Items["old"].State, Host.L.Items["old"].Holder));
 
         Host.L.ResetSince2 = true;
-        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, Hello(3, "Guest", NoItems, ("older", Kind.Bronze)));
+        GuestHello(NoItems, ("older", Kind.Bronze));
         Assert.False(Host.L.Items.ContainsKey("older"));
         Assert.Equal(new[] { "older" }, Deleted(ZRoutedRpc.instance.Sent.Last(c => c.Method == Ids.RpcDelete)));
     }
@@ -51,11 +48,7 @@ public class CarryTests : WorldTest
         Engine.Run(10.2f);
         Assert.Equal(2, Hellos());
 
-        ZPackage items = new ZPackage();
-        items.Write(true);
-        items.Write(0);
-        items.Write(0);
-        ZRoutedRpc.instance.Receive(World.ServerUid, Ids.RpcItems, items);
+        ReceiveEmptyItemList();
         Engine.Run(11f);
         Assert.True(View.Synced);
         Assert.Equal(2, Hellos());
@@ -164,8 +157,8 @@ public class CarryTests : WorldTest
     public void The_host_refuses_reports_of_another_players_item_an_unknown_id_and_old_ground_items_after_a_reset()
     {
         Start();
-        ZNet.instance.AddPeer(300, 3, "Guest", Vector3.zero);
-        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, Hello(3, "Guest", NoItems));
+        ZNet.instance.AddPeer(300, 3, Vector3.zero);
+        GuestHello(NoItems);
         Record("theirs", Kind.RedFlag, 9);
         Host.L.ResetSince2 = true;
 
@@ -190,27 +183,8 @@ public class CarryTests : WorldTest
         Assert.Equal(new[] { "theirs" }, Host.L.Items.Keys);
     }
 
-    private static readonly (string, Kind)[] NoItems = new (string, Kind)[0];
-
     private static TrackedItem Record(string id, Kind kind, long holder) =>
         Host.L.Items[id] = new TrackedItem { Id = id, Kind = kind, State = ItemState.Carried, Holder = holder };
-
-    private static ZPackage Hello(long player, string name, (string id, Kind kind)[] carried, params (string id, Kind kind)[] hildir)
-    {
-        ZPackage p = new ZPackage();
-        p.Write(player);
-        p.Write(name);
-        foreach ((string id, Kind kind)[] list in new[] { carried, hildir })
-        {
-            p.Write(list.Length);
-            foreach ((string id, Kind kind) in list)
-            {
-                p.Write(id);
-                p.Write((byte)kind);
-            }
-        }
-        return p;
-    }
 
     private static string[] Deleted(ZRoutedRpc.Call delete)
     {

@@ -5,7 +5,6 @@ using Xunit;
 
 public class GroundTests : WorldTest
 {
-    private static readonly Vector3 RedSpot = new Vector3(10f, 0f, 10f);
     private static readonly Vector3 Far = new Vector3(100f, 0f, 100f);
 
     [Fact]
@@ -42,11 +41,7 @@ public class GroundTests : WorldTest
         ItemDrop idless = ItemDrop.DropItem(Vanilla(Ids.RedFlag), 1, RedSpot, Quaternion.identity);
         idless.GetComponent<ZNetView>().GetZDO().SetOwner(World.ServerUid);
 
-        ZPackage empty = new ZPackage();
-        empty.Write(true);
-        empty.Write(0);
-        empty.Write(0);
-        ZRoutedRpc.instance.Receive(World.ServerUid, Ids.RpcItems, empty);
+        ReceiveEmptyItemList();
         Engine.Run(8f);
 
         Assert.True(fresh == null);
@@ -88,7 +83,7 @@ public class GroundTests : WorldTest
         GameObject ward = new GameObject("guard_stone");
         ward.transform.position = new Vector3(200f, 0f, 0f);
         ward.AddComponent<EffectArea>();
-        ZNet.instance.AddPeer(300, 3, "Guest", new Vector3(0f, 0f, 200f));
+        ZNet.instance.AddPeer(300, 3, new Vector3(0f, 0f, 200f));
         TrackedItem inBase = Lying("base", new Vector3(205f, 0f, 0f));
         TrackedItem near = Lying("near", new Vector3(0f, 0f, 210f));
         TrackedItem lone = Lying("lone", Far);
@@ -142,13 +137,8 @@ public class GroundTests : WorldTest
     public void The_host_drops_what_a_disconnecting_player_carried_where_they_stood()
     {
         Start();
-        ZNetPeer peer = ZNet.instance.AddPeer(300, 3, "Guest", Far);
-        ZPackage hello = new ZPackage();
-        hello.Write(3L);
-        hello.Write("Guest");
-        hello.Write(0);
-        hello.Write(0);
-        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, hello);
+        ZNetPeer peer = ZNet.instance.AddPeer(300, 3, Far);
+        GuestHello(NoItems);
         Host.L.Items["a"] = new TrackedItem { Id = "a", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3 };
 
         ZNet.instance.Disconnect(peer);

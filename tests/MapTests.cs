@@ -6,8 +6,6 @@ using Xunit;
 
 public class MapTests : WorldTest
 {
-    private static readonly Vector3 RedSpot = new Vector3(10f, 0f, 10f);
-
     [Fact]
     public void The_score_panel_shows_the_hosts_totals_under_the_minimap_or_at_the_top_while_the_map_is_open()
     {
@@ -39,16 +37,9 @@ public class MapTests : WorldTest
         Player player = Start();
         Container red = BuildChest(Side.Red, RedSpot);
         ItemDrop brass = ItemDrop.DropItem(Vanilla(Ids.Brass), 1, new Vector3(30f, 0f, 0f), Quaternion.identity);
-        ZNetPeer peer = ZNet.instance.AddPeer(300, 3, "Guest", new Vector3(0f, 0f, 50f));
+        ZNetPeer peer = ZNet.instance.AddPeer(300, 3, new Vector3(0f, 0f, 50f));
         Host.L.Items["b"] = new TrackedItem { Id = "b", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3, Pos = new Vector3(0f, 0f, 50f) };
-        ZPackage hello = new ZPackage();
-        hello.Write(3L);
-        hello.Write("Guest");
-        hello.Write(1);
-        hello.Write("b");
-        hello.Write((byte)Kind.BlueFlag);
-        hello.Write(0);
-        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, hello);
+        GuestHello(new[] { ("b", Kind.BlueFlag) });
         Engine.Run(1f);
 
         Assert.Equal(new[] { ("", RedSpot), ("Blue Flag", new Vector3(0f, 0f, 50f)), ("Brass Chest", new Vector3(30f, 0f, 0f)) },

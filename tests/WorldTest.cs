@@ -16,6 +16,8 @@ using Xunit;
 
 public abstract class WorldTest : IDisposable
 {
+    protected static readonly Vector3 RedSpot = new Vector3(10f, 0f, 10f);
+    protected static readonly Vector3 BlueSpot = new Vector3(-10f, 0f, 10f);
     protected readonly string Dir = Directory.CreateTempSubdirectory("ctf-test").FullName;
     /// <summary>What was logged during the test.</summary>
     protected readonly StringWriter Log = new StringWriter();
@@ -59,6 +61,36 @@ public abstract class WorldTest : IDisposable
         Player.m_localPlayer.PlacePiece(Hammer(Ids.ChestPrefab(side)), at, Quaternion.identity);
         Engine.Run(0.5f);
         return TeamChests.FindLoaded(side);
+    }
+
+    private protected static readonly (string, Kind)[] NoItems = new (string, Kind)[0];
+
+    /// <summary>Guest (peer 300, player 3) says hello to the host, naming what they carry.</summary>
+    private protected static void GuestHello((string id, Kind kind)[] carried, params (string id, Kind kind)[] hildir)
+    {
+        ZPackage p = new ZPackage();
+        p.Write(3L);
+        p.Write("Guest");
+        foreach ((string id, Kind kind)[] list in new[] { carried, hildir })
+        {
+            p.Write(list.Length);
+            foreach ((string id, Kind kind) in list)
+            {
+                p.Write(id);
+                p.Write((byte)kind);
+            }
+        }
+        ZRoutedRpc.instance.Receive(300, Ids.RpcHello, p);
+    }
+
+    /// <summary>The server sends this client its full item list, which is empty.</summary>
+    protected static void ReceiveEmptyItemList()
+    {
+        ZPackage p = new ZPackage();
+        p.Write(true);
+        p.Write(0);
+        p.Write(0);
+        ZRoutedRpc.instance.Receive(World.ServerUid, Ids.RpcItems, p);
     }
 
     public void Dispose()
