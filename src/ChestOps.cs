@@ -110,6 +110,7 @@ namespace CaptureTheFlag
             Direct(side, chestZdo, remove, add, onFailed);
         }
 
+        // We own the chest: edit the loaded chest, or else the chest's stored data.
         private static void Owned(Side side, ZDO chestZdo, List<string> remove, List<KeyValuePair<string, Kind>> add, Action<List<string>> onFailed)
         {
             var container = TeamChests.FindLoaded(side);
