@@ -118,9 +118,7 @@ public class CaptureTests : WorldTest
     public void A_client_applies_the_weights_the_host_sends_to_its_items_and_its_players_load()
     {
         Player player = Start(server: false);
-        Gate.Bypass++;
         player.GetInventory().AddItem(ItemIds.Make(Kind.RedFlag, "a"));
-        Gate.Bypass--;
         ScoreValues values = new ScoreValues { RedWeight = 3f, BlueWeight = 4f, BrassWeight = 5f, SilverWeight = 6f, BronzeWeight = 8f };
         ZPackage state = new ZPackage();
         values.Write(state);

@@ -109,11 +109,9 @@ public class CarryTests : WorldTest
     {
         Player player = Start(server: false);
         GameObject chest = Object.Instantiate(ZNetScene.instance.GetPrefab(Ids.RedChest), RedSpot, Quaternion.identity);
-        Gate.Bypass++;
         player.GetInventory().AddItem(ItemIds.Make(Kind.RedFlag, "a"));
         chest.GetComponent<Container>().GetInventory().AddItem(ItemIds.Make(Kind.BlueFlag, "b"));
         player.GetInventory().AddItem(ItemIds.Make(Kind.Brass, "keep"));
-        Gate.Bypass--;
         ItemDrop.DropItem(ItemIds.Make(Kind.Bronze, "c"), 1, RedSpot, Quaternion.identity);
         Engine.Run(0.5f);
 

@@ -119,9 +119,7 @@ public class GroundTests : WorldTest
     public void A_client_logging_out_leaves_its_tracked_items_with_the_host()
     {
         Player player = Start(server: false);
-        Gate.Bypass++;
         player.GetInventory().AddItem(ItemIds.Make(Kind.RedFlag, "a"));
-        Gate.Bypass--;
         player.GetInventory().AddItem(Vanilla("CapeLinen"));
         Engine.Run(0.5f);
         ZRoutedRpc rpc = ZRoutedRpc.instance;
