@@ -328,6 +328,7 @@ internal sealed class Ledger
 
         // Mount strings are read to finish the stream but not kept.
         int mounts = pkg.ReadInt();
+        BossMounts.Clear();
         for (int i = 0; i < mounts; i++)
         {
             pkg.ReadString();

@@ -1117,6 +1117,13 @@ namespace CaptureTheFlag
             Vector3 pos = p.ReadVector3();
             Vector3 fwd = p.ReadVector3();
             string boss = p.ReadString();
+            // Only a boss stone by pos that the sender owns and that holds the item counts, and
+            // the key is taken from that stone, so one mount drops one chest.
+            ZDO stone = WorldOps.ZdosNear(pos).Find(z => z.GetOwner() == sender && z.GetString("item") == boss
+                && ZNetScene.instance.GetPrefab(z.GetPrefab())?.GetComponent<BossStone>() != null);
+            if (stone == null) return;
+            pos = stone.GetPosition();
+            key = Mathf.RoundToInt(pos.x) + "," + Mathf.RoundToInt(pos.y) + "," + Mathf.RoundToInt(pos.z) + ":" + boss;
             if (L.BossMounts.Contains(key)) return;   // first report wins
             Vector3 center;
             if (!StartCenter(out center))

@@ -277,11 +277,12 @@ namespace CaptureTheFlag
                     if (w.IsPlayer && Kinds.IsHildir(k) && !ShuttingDown)
                     {
                         // A Hildir item without an id gets a fresh one and is
-                        // reported as newly carried.
+                        // reported as newly carried, and only so.
                         id = ItemIds.NewId();
                         ItemIds.SetId(it, id);
                         Queue(ReportType.NewCarried, id, k, PlayerPos(), false, Side.Red);
                         now[id] = k;
+                        w.Ids[id] = k;
                         _gainedThisFrame.Add(id);
                     }
                     else if (Kinds.IsFlag(k))

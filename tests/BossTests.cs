@@ -20,6 +20,12 @@ public class BossTests : WorldTest
         Assert.Contains("Dropped a brass Hildir chest for TrophyTroll at the starting circle.", Log.ToString());
 
         Mount(stand, trophy);
+        ZPackage again = new ZPackage();
+        again.Write("another key");
+        again.Write(new Vector3(20f, 0f, 0f));
+        again.Write(Vector3.forward);
+        again.Write("TrophyTroll");
+        ZRoutedRpc.instance.Receive(300, Ids.RpcBossMount, again);
         Assert.Single(Host.L.Items);
     }
 
