@@ -25,7 +25,7 @@ public class BossTests : WorldTest
         again.Write(new Vector3(20f, 0f, 0f));
         again.Write(Vector3.forward);
         again.Write("TrophyTroll");
-        ZRoutedRpc.instance.Receive(300, Ids.RpcBossMount, again);
+        ZRoutedRpc.instance.Receive(World.ServerUid, Ids.RpcBossMount, again);
         Assert.Single(Host.L.Items);
     }
 
