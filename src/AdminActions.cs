@@ -6,8 +6,6 @@
  * call. Its postfix reports to the host only when that hash changed, this machine owns the stand,
  * and the stand would accept the item.
  */
-using System;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace CaptureTheFlag

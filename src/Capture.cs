@@ -6,7 +6,6 @@
  * Clear runs.
  */
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace CaptureTheFlag
 {

@@ -4,7 +4,6 @@
  * items, ZDOs and saves, and are sent as RPC names. Changing one therefore breaks matching with
  * existing worlds and with peers that use the old value.
  */
-using System;
 
 namespace CaptureTheFlag;
 

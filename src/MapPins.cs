@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace CaptureTheFlag;
 

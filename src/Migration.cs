@@ -5,8 +5,6 @@
  * chest, and the inventory is then written back.
  */
 using System.Collections.Generic;
-using HarmonyLib;
-using UnityEngine;
 
 namespace CaptureTheFlag;
 

@@ -2,7 +2,6 @@
  * Lets a team chest instance report its side, and caches the answer once the ZDO's prefab hash is
  * available.
  */
-using System;
 using UnityEngine;
 
 namespace CaptureTheFlag

@@ -6,9 +6,7 @@
  * server replies. Tick and Draw both do nothing without a network instance and a local player, and
  * Tick also closes the panel then so the cursor is relocked.
  */
-using BepInEx.Configuration;
 using UnityEngine;
-using Logger = Jotunn.Logger;
 
 namespace CaptureTheFlag;
 

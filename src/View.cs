@@ -7,14 +7,8 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
-using Logger = Jotunn.Logger;
-using Object = UnityEngine.Object;
 
 namespace CaptureTheFlag;
 
