@@ -25,25 +25,25 @@ internal static class Ui
     /// Raw text of the delta field, kept as a string so partial input such as "-" survives between
     /// frames.
     /// </summary>
-    private static string? _delta = "1";
+    private static string _delta = "1";
     private static string _deny = "";
     /// <summary>
     /// Deadline in Time.time: a denied key press at 10s shows the message until 13s.
     /// </summary>
     private static float _denyUntil;
-    private static Texture2D? _bg;
-    private static GUIStyle? _label;
+    private static Texture2D _bg;
+    private static GUIStyle _label;
 
-    internal static void Toast(string? text)
+    internal static void Toast(string text)
     {
         if (string.IsNullOrEmpty(text) || MessageHud.instance == null) return;
-        MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text!);
+        MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
     }
 
-    internal static void Announce(string? text)
+    internal static void Announce(string text)
     {
         if (!string.IsNullOrEmpty(text) && MessageHud.instance != null)
-            MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text!);
+            MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
     }
 
     internal static void Tick()
@@ -198,7 +198,7 @@ internal static class Ui
     private static Rect PanelUnderMinimap(float w, float scale)
     {
         var map = Minimap.instance;
-        RectTransform? frame = null;
+        RectTransform frame = null;
         if (map != null)
         {
             // The map image is preferred, and the small map root's RectTransform is the fallback.
