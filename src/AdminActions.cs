@@ -35,7 +35,7 @@ namespace CaptureTheFlag
         {
             var p = new ZPackage();
             p.Write((byte)op); p.Write((byte)side); p.Write(delta);
-            Net.ToHost("ValvoVex.CTF_Admin", p);
+            Net.ToHost(Ids.RpcAdmin, p);
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace CaptureTheFlag
             p.Write(stoneTransform.position);
             p.Write(__instance.transform.forward);
             p.Write(name);
-            Net.ToHost("ValvoVex.CTF_BossMount", p);
+            Net.ToHost(Ids.RpcBossMount, p);
         }
 
         /// <summary>

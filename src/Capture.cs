@@ -51,7 +51,7 @@ namespace CaptureTheFlag
             pkg.Write(id);
             pkg.Write((byte)chestSide);
             pkg.Write(p.transform.position);
-            Net.ToHost("ValvoVex.CTF_Capture", pkg);
+            Net.ToHost(Ids.RpcCapture, pkg);
         }
 
         internal static void OnAck(long sender, ZPackage p)

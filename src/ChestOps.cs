@@ -102,7 +102,7 @@ namespace CaptureTheFlag
                 p.Write(add.Count);
                 foreach (var pair in add) { p.Write(pair.Key); p.Write((byte)pair.Value); }
 
-                Net.ToPeer(owner, "ValvoVex.CTF_ChestEdit", p);
+                Net.ToPeer(owner, Ids.RpcChestEdit, p);
                 return;
             }
 

@@ -53,17 +53,17 @@ namespace CaptureTheFlag
 
                 // Starts at the vanilla bronze weight until the configured weights are applied.
                 float bronze = VanillaBronze >= 0f ? VanillaBronze : 0f;
-                RegisterFlag("CTF_RedFlag", "Red Flag",
+                RegisterFlag(Ids.RedFlag, "Red Flag",
                     "A red capture flag. Carry it to the Blue Team Chest and Shift+Use the chest to capture it.",
                     new Color(0.75f, 0.08f, 0.08f, 1f), flagBase.name, bronze);
-                RegisterFlag("CTF_BlueFlag", "Blue Flag",
+                RegisterFlag(Ids.BlueFlag, "Blue Flag",
                     "A blue capture flag. Carry it to the Red Team Chest and Shift+Use the chest to capture it.",
                     new Color(0.12f, 0.28f, 0.85f, 1f), flagBase.name, bronze);
 
-                RegisterChest("CTF_RedTeamChest", "Red Team Chest",
+                RegisterChest(Ids.RedChest, "Red Team Chest",
                     "Home chest for red flags. Shift+Use captures a blue flag.",
                     new Color(0.72f, 0.12f, 0.1f, 1f), chestBase.name);
-                RegisterChest("CTF_BlueTeamChest", "Blue Team Chest",
+                RegisterChest(Ids.BlueChest, "Blue Team Chest",
                     "Home chest for blue flags. Shift+Use captures a red flag.",
                     new Color(0.15f, 0.32f, 0.82f, 1f), chestBase.name);
 
@@ -90,13 +90,13 @@ namespace CaptureTheFlag
             // Returns at once after one full read, so values are never reread from prefabs this
             // plugin has already changed.
             if (VanillaBrass >= 0f) return;
-            float b, s, r;
+            float brass, silver, bronze;
             // The && chain stops at the first prefab that cannot be read. The fields are set only
             // when all three were read, so a partial read leaves all three at -1 and a later
             // Register tries again.
-            if (TryWeight("chest_hildir1", out b) && TryWeight("chest_hildir2", out s) && TryWeight("chest_hildir3", out r))
+            if (TryWeight(Ids.Brass, out brass) && TryWeight(Ids.Silver, out silver) && TryWeight(Ids.Bronze, out bronze))
             {
-                VanillaBrass = b; VanillaSilver = s; VanillaBronze = r;
+                VanillaBrass = brass; VanillaSilver = silver; VanillaBronze = bronze;
             }
         }
 
@@ -114,7 +114,7 @@ namespace CaptureTheFlag
         // Keep Hildir's chests from despawning and from stacking.
         private static void ProtectHildirPrefabs()
         {
-            foreach (string prefabName in new[] { "chest_hildir1", "chest_hildir2", "chest_hildir3" })
+            foreach (string prefabName in new[] { Ids.Brass, Ids.Silver, Ids.Bronze })
             {
                 var item = PrefabManager.Instance.GetPrefab(prefabName)?.GetComponent<ItemDrop>();
                 if (item == null) { Plugin.LogError("Missing Hildir chest prefab " + prefabName + "."); continue; }
@@ -129,11 +129,11 @@ namespace CaptureTheFlag
         // again whenever an admin changes them.
         internal static void ApplyWeights(float red, float blue, float brass, float silver, float bronze)
         {
-            SetWeight("CTF_RedFlag", red);
-            SetWeight("CTF_BlueFlag", blue);
-            SetWeight("chest_hildir1", brass);
-            SetWeight("chest_hildir2", silver);
-            SetWeight("chest_hildir3", bronze);
+            SetWeight(Ids.RedFlag, red);
+            SetWeight(Ids.BlueFlag, blue);
+            SetWeight(Ids.Brass, brass);
+            SetWeight(Ids.Silver, silver);
+            SetWeight(Ids.Bronze, bronze);
             // Weight is cached on the inventory, so the bar does not move otherwise.
             var inv = Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null;
             // The weight recalculation runs only for the local player and only when that accessor
@@ -172,10 +172,10 @@ namespace CaptureTheFlag
         {
             // Jotunn clones the base prefab under the new name. Everything set below changes that
             // clone through its ItemDrop.
-            var itemConfig = new CustomItem(name, baseName);
-            ItemManager.Instance.AddItem(itemConfig);
+            var customItem = new CustomItem(name, baseName);
+            ItemManager.Instance.AddItem(customItem);
 
-            var itemDrop = itemConfig.ItemDrop;
+            var itemDrop = customItem.ItemDrop;
             itemDrop.m_autoDestroy = false;
             var shared = itemDrop.m_itemData.m_shared;
             shared.m_name = display;
@@ -193,10 +193,10 @@ namespace CaptureTheFlag
             shared.m_equipDuration = 0f;
             shared.m_icons = new[] { MakeIcon(color, true) };
             shared.m_weight = weight;
-            TintRenderers(itemConfig.ItemPrefab, color);
+            TintRenderers(customItem.ItemPrefab, color);
             // Reuses the base prefab's Floating component or adds one, then overrides its
             // settings, so both cases end with the same values.
-            var floating = itemConfig.ItemPrefab.GetComponent<Floating>() ?? itemConfig.ItemPrefab.AddComponent<Floating>();
+            var floating = customItem.ItemPrefab.GetComponent<Floating>() ?? customItem.ItemPrefab.AddComponent<Floating>();
             floating.m_waterLevelOffset = 0.35f;
             floating.m_forceDistance = 1f;
             floating.m_force = 2f;
@@ -264,7 +264,7 @@ namespace CaptureTheFlag
         {
             // The second argument asks Jotunn to add a ZNetView to the empty prefab, which the
             // block below configures.
-            var go = PrefabManager.Instance.CreateEmptyPrefab("CTF_WorldState", true);
+            var go = PrefabManager.Instance.CreateEmptyPrefab(Ids.StatePrefab, true);
             // Persistent, so it is saved with the world, and distant, so it stays
             // in sync however far away it is.
             var view = go.GetComponent<ZNetView>();

@@ -109,7 +109,7 @@ namespace CaptureTheFlag
         {
             if (ZDOMan.instance == null || ZNetScene.instance == null ||
                 ZoneSystem.instance == null || ObjectDB.instance == null) return;
-            if (ZNetScene.instance.GetPrefab("CTF_WorldState") == null) return;
+            if (ZNetScene.instance.GetPrefab(Ids.StatePrefab) == null) return;
 
             Values = ScoreValues.FromConfig();
             if (!_configHooked)
@@ -135,7 +135,7 @@ namespace CaptureTheFlag
             }
             else
             {
-                byte[] data = _stateZdo.GetByteArray("ctf_state", null);
+                byte[] data = _stateZdo.GetByteArray(Ids.ZdoState, null);
                 if (data != null && data.Length > 0)
                 {
                     try { loaded = L.Read(data, Now); }
@@ -192,13 +192,13 @@ namespace CaptureTheFlag
 
         private static ZDO FindStateZdo()
         {
-            int needed = WorldOps.Hash("CTF_WorldState");
+            int needed = WorldOps.Hash(Ids.StatePrefab);
             ZDO best = null;
             int bestSize = -1;
             List<ZDO> unwanted = new List<ZDO>();
             foreach (ZDO z in WorldOps.ZdosNear(Vector3.zero))
             {
-                byte[] d = z.GetByteArray("ctf_state", null);
+                byte[] d = z.GetByteArray(Ids.ZdoState, null);
                 int size = d != null ? d.Length : 0;
                 // 2.0.0 created a prefab-less ZDO: the game drops those
                 // every time it loads.
@@ -231,7 +231,7 @@ namespace CaptureTheFlag
 
         private static ZDO CreateStateZdo()
         {
-            ZDO z = WorldOps.CreateZdo(WorldOps.Hash("CTF_WorldState"), Vector3.zero);
+            ZDO z = WorldOps.CreateZdo(WorldOps.Hash(Ids.StatePrefab), Vector3.zero);
             z.Persistent = true;
             z.Distant = true;
             return z;
@@ -242,7 +242,7 @@ namespace CaptureTheFlag
             if (!Ready || _stateZdo == null || !_stateZdo.IsValid()) return;
             WorldOps.TakeOwnership(_stateZdo);
             _stateZdo.Persistent = true;   // state persists with the world
-            _stateZdo.Set("ctf_state", L.Write());
+            _stateZdo.Set(Ids.ZdoState, L.Write());
             _dirty = false;
             _saveTimer = 0f;
         }
@@ -269,7 +269,7 @@ namespace CaptureTheFlag
             if (rec.Exists && (zdo.GetPosition() - rec.Pos).sqrMagnitude < 4f)
             {
                 WorldOps.TakeOwnership(zdo);
-                zdo.Set("ctf_team", WorldOps.TagOf(side));
+                zdo.Set(Ids.ZdoTeam, WorldOps.TagOf(side));
                 return true;
             }
             // Nobody should be building these by hand; the admin panel
@@ -692,7 +692,7 @@ namespace CaptureTheFlag
                 pkg.Write(it.Id);
                 pkg.Write(it.Pos);
             }
-            Net.ToAll("ValvoVex.CTF_Live", pkg);
+            Net.ToAll(Ids.RpcLive, pkg);
         }
 
         internal static void Change(TrackedItem it)
@@ -731,7 +731,7 @@ namespace CaptureTheFlag
                 foreach (string id in Removed) pkg.Write(id);
                 Changed.Clear();
                 Removed.Clear();
-                Net.ToAll("ValvoVex.CTF_Items", pkg);
+                Net.ToAll(Ids.RpcItems, pkg);
             }
 
             int red = L.Total(Side.Red, Values);
@@ -779,12 +779,12 @@ namespace CaptureTheFlag
             _stateDirty = false;
             _lastRedTotal = L.Total(Side.Red, Values);
             _lastBlueTotal = L.Total(Side.Blue, Values);
-            Net.ToAll("ValvoVex.CTF_State", StatePackage());
+            Net.ToAll(Ids.RpcState, StatePackage());
         }
 
         private static void SendState(long target)
         {
-            Net.ToPeer(target, "ValvoVex.CTF_State", StatePackage());
+            Net.ToPeer(target, Ids.RpcState, StatePackage());
         }
 
         internal static void BroadcastFullItems(long target)
@@ -794,8 +794,8 @@ namespace CaptureTheFlag
             pkg.Write(L.Items.Count);
             foreach (TrackedItem it in L.Items.Values) View.WriteItem(pkg, it);
             pkg.Write(0);
-            if (target == 0) Net.ToAll("ValvoVex.CTF_Items", pkg);
-            else Net.ToPeer(target, "ValvoVex.CTF_Items", pkg);
+            if (target == 0) Net.ToAll(Ids.RpcItems, pkg);
+            else Net.ToPeer(target, Ids.RpcItems, pkg);
         }
 
         internal static void SendDelete(long target, List<string> ids)
@@ -803,7 +803,7 @@ namespace CaptureTheFlag
             ZPackage pkg = new ZPackage();
             pkg.Write(ids.Count);
             foreach (string id in ids) pkg.Write(id);
-            Net.ToPeer(target, "ValvoVex.CTF_Delete", pkg);
+            Net.ToPeer(target, Ids.RpcDelete, pkg);
         }
 
         internal static void Reply(long target, string text)
@@ -846,7 +846,7 @@ namespace CaptureTheFlag
             {
                 reply.Write(false);
                 reply.Write(refusal);
-                Net.ToPeer(sender, "ValvoVex.CTF_CaptureAck", reply);
+                Net.ToPeer(sender, Ids.RpcCaptureAck, reply);
                 return;
             }
 
@@ -860,7 +860,7 @@ namespace CaptureTheFlag
             reply.Write(true);
             reply.Write("Captured! " + value + " point" + (value == 1 ? "" : "s")
                 + " to " + Ids.SideName(chestSide) + ".");
-            Net.ToPeer(sender, "ValvoVex.CTF_CaptureAck", reply);
+            Net.ToPeer(sender, Ids.RpcCaptureAck, reply);
 
             string who;
             long pid;

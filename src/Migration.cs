@@ -35,10 +35,10 @@ internal static class Migration
 
             // Prefers a chest marked ctf_authorized = 1, else the first one found; any other
             // copies are left untouched.
-            ZDO chest = found.Find(z => z.GetInt("ctf_authorized", 0) == 1) ?? found[0];
+            ZDO chest = found.Find(z => z.GetInt(Ids.ZdoOldAuthorized, 0) == 1) ?? found[0];
             // Ownership is taken before the team tag is written to the ZDO.
             WorldOps.TakeOwnership(chest);
-            chest.Set("ctf_team", WorldOps.TagOf(side));
+            chest.Set(Ids.ZdoTeam, WorldOps.TagOf(side));
 
             Host.L.Chests[i] = new ChestRecord { Exists = true, Pos = chest.GetPosition(), Rot = chest.GetRotation() };
 

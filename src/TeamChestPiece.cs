@@ -30,11 +30,11 @@ namespace CaptureTheFlag
                     return _side;
                 }
                 // No prefab on the ZDO yet, so go by the name the instance keeps.
-                if (!name.StartsWith("CTF_BlueTeamChest")) return Side.Red;
+                if (!name.StartsWith(Ids.BlueChest)) return Side.Red;
                 return Side.Blue;
             }
         }
 
-        private static readonly int BlueHash = "CTF_BlueTeamChest".GetStableHashCode();
+        private static readonly int BlueHash = Ids.BlueChest.GetStableHashCode();
     }
 }

@@ -567,7 +567,7 @@ namespace CaptureTheFlag
             data.Write(Outbox.GetArray());
             Outbox.Clear();
             _outCount = 0;
-            Net.ToHost("ValvoVex.CTF_Report", data);
+            Net.ToHost(Ids.RpcReport, data);
         }
 
         private static void SendHello(Watch w)
@@ -605,7 +605,7 @@ namespace CaptureTheFlag
                 data.Write(p.Key);
                 data.Write((byte)p.Value);
             }
-            Net.ToHost("ValvoVex.CTF_Hello", data);
+            Net.ToHost(Ids.RpcHello, data);
         }
 
         private static Vector3 PlayerPos()

@@ -99,11 +99,11 @@ namespace CaptureTheFlag
                 string wanted = TagOf(side);
                 // A found chest with a missing or wrong tag is retagged, so later reads see its
                 // side.
-                if (best.GetString("ctf_team", "") != wanted)
+                if (best.GetString(Ids.ZdoTeam, "") != wanted)
                 {
                     // Own the ZDO before writing the tag.
                     TakeOwnership(best);
-                    best.Set("ctf_team", wanted);
+                    best.Set(Ids.ZdoTeam, wanted);
                 }
                 ChestCache[(int)side] = best;
             }
@@ -148,7 +148,7 @@ namespace CaptureTheFlag
                 return null;
             }
             ZDO zdo = CreateZdo(obj, pos, rot);
-            zdo.Set("ctf_team", TagOf(side));
+            zdo.Set(Ids.ZdoTeam, TagOf(side));
             ChestCache[(int)side] = zdo;
             return zdo;
         }
