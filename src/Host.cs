@@ -370,9 +370,8 @@ namespace CaptureTheFlag
         internal static void OnDisconnect(ZNetPeer peer)
         {
             if (!Ready || peer == null) return;
-            long pid;
             PeerPlayer pp;
-            pid = Peers.TryGetValue(peer.m_uid, out pp) ? pp.PlayerId : peer.m_playerID;
+            long pid = Peers.TryGetValue(peer.m_uid, out pp) ? pp.PlayerId : peer.m_playerID;
             Peers.Remove(peer.m_uid);
             long mapped;
             if (PeerOfPlayer.TryGetValue(pid, out mapped) && mapped == peer.m_uid)

@@ -287,7 +287,7 @@ internal static class MapPins
 
         // Uses the large size while the map is open and the small one otherwise. Example: 32 gives
         // 40 for chests and 19.2 for dots.
-        float small = Minimap.IsOpen() ? map.m_pinSizeLarge : map.m_pinSizeSmall;
+        float baseSize = Minimap.IsOpen() ? map.m_pinSizeLarge : map.m_pinSizeSmall;
         foreach (Entry entry in Entries.Values)
         {
             Minimap.PinData pin = entry.Pin;
@@ -310,9 +310,9 @@ internal static class MapPins
             }
 
             // Sizes under 1 leave the element at its current size.
-            if (small >= 1f)
+            if (baseSize >= 1f)
             {
-                float size = small * (chest ? 1.25f : 0.6f);
+                float size = baseSize * (chest ? 1.25f : 0.6f);
                 pin.m_uiElement.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, size);
                 pin.m_uiElement.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, size);
             }

@@ -585,11 +585,10 @@ namespace CaptureTheFlag
                 data.Write((byte)kv.Value);
             }
             // Hildir items without an id yet: adopt them in the same packet.
-            Kind k;
             List<KeyValuePair<string, Kind>> adopted = new List<KeyValuePair<string, Kind>>();
             foreach (ItemDrop.ItemData it in w.Inv.GetAllItems())
             {
-                k = ItemIds.KindOf(it);
+                Kind k = ItemIds.KindOf(it);
                 if (!Kinds.IsHildir(k) || ItemIds.GetId(it) != null)
                 {
                     continue;
@@ -698,21 +697,21 @@ namespace CaptureTheFlag
             {
                 return;
             }
-            List<ItemDrop.ItemData> keep = new List<ItemDrop.ItemData>();
+            List<ItemDrop.ItemData> tracked = new List<ItemDrop.ItemData>();
             foreach (ItemDrop.ItemData it in inv.GetAllItems())
             {
                 if (ItemIds.IsTracked(it))
                 {
-                    keep.Add(it);
+                    tracked.Add(it);
                 }
             }
-            if (keep.Count == 0)
+            if (tracked.Count == 0)
             {
                 return;
             }
             // Dropped 0.25 m above the feet, each at a random offset within a 0.5 m circle.
             Vector3 pos = player.transform.position + Vector3.up * 0.25f;
-            foreach (ItemDrop.ItemData it in keep)
+            foreach (ItemDrop.ItemData it in tracked)
             {
                 // Removed before dropping, so the diff sees the id vanish while the DropItem
                 // postfix records the drop. The pending loss then becomes a Ground report instead
@@ -741,21 +740,21 @@ namespace CaptureTheFlag
             {
                 return;
             }
-            List<ItemDrop.ItemData> keep = new List<ItemDrop.ItemData>();
+            List<ItemDrop.ItemData> tracked = new List<ItemDrop.ItemData>();
             foreach (ItemDrop.ItemData it in inv.GetAllItems())
             {
                 if (ItemIds.IsTracked(it))
                 {
-                    keep.Add(it);
+                    tracked.Add(it);
                 }
             }
-            foreach (ItemDrop.ItemData it in keep)
+            foreach (ItemDrop.ItemData it in tracked)
             {
                 inv.RemoveItem(it);
             }
-            if (keep.Count > 0)
+            if (tracked.Count > 0)
             {
-                Plugin.LogInfo("Left " + keep.Count + " tracked item(s) with the host on logout.");
+                Plugin.LogInfo("Left " + tracked.Count + " tracked item(s) with the host on logout.");
             }
         }
     }

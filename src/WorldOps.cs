@@ -201,7 +201,7 @@ namespace CaptureTheFlag
             zdo.Set(ZDOVars.s_items, p.GetArray());
         }
 
-        // ------------------------------------------------------ ground flag / arrow
+        // ------------------------------------------------------ ground items
 
         internal static ZDO FindGroundItem(Kind kind, string id, Vector3 pos)
         {
