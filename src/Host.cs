@@ -13,7 +13,7 @@ namespace CaptureTheFlag
     /// </summary>
     internal static class Host
     {
-        internal static Ledger L = new Ledger();
+        internal static Ledger Ledger = new Ledger();
         internal static ScoreValues Values = new ScoreValues();
         internal static bool Ready;
 
@@ -52,7 +52,7 @@ namespace CaptureTheFlag
         internal static void Reset()
         {
             Ready = false;
-            L = new Ledger();
+            Ledger = new Ledger();
             Peers.Clear();
             PeerOfPlayer.Clear();
             Changed.Clear();
@@ -123,7 +123,7 @@ namespace CaptureTheFlag
                 };
             }
 
-            L = new Ledger();
+            Ledger = new Ledger();
             _stateZdo = FindStateZdo();
             // If the saved state can't be read, keep a copy of it on the ZDO
             // and start an empty match.
@@ -138,7 +138,7 @@ namespace CaptureTheFlag
                 byte[] data = _stateZdo.GetByteArray(Ids.ZdoState, null);
                 if (data != null && data.Length > 0)
                 {
-                    try { loaded = L.Read(data, Now); }
+                    try { loaded = Ledger.Read(data, Now); }
                     catch (Exception e)
                     {
                         Plugin.LogError("Could not read the saved match state: " + e.Message);
@@ -150,7 +150,7 @@ namespace CaptureTheFlag
                         Plugin.LogError("The saved match state could not be read; "
                             + "starting fresh. The old data is kept on the world-state "
                             + "object as ctf_state_unreadable.");
-                        L = new Ledger();
+                        Ledger = new Ledger();
                     }
                 }
             }
@@ -163,18 +163,18 @@ namespace CaptureTheFlag
             }
 
             Ready = true;
-            bool convert = L.Migrated1x;
+            bool convert = Ledger.Migrated1x;
             if (convert)
             {
                 Migration.FindOldChests();
-                L.Migrated1x = false;
+                Ledger.Migrated1x = false;
             }
 
             Content.ApplyWeights(Values.RedWeight, Values.BlueWeight,
                                  Values.BrassWeight, Values.SilverWeight,
                                  Values.BronzeWeight);
-            Plugin.LogInfo("Match state loaded: " + L.Items.Count + " tracked item(s), Red "
-                + L.Total(Side.Red, Values) + ", Blue " + L.Total(Side.Blue, Values)
+            Plugin.LogInfo("Match state loaded: " + Ledger.Items.Count + " tracked item(s), Red "
+                + Ledger.Total(Side.Red, Values) + ", Blue " + Ledger.Total(Side.Blue, Values)
                 + (convert ? " (converted from 1.0.x)" : "") + ".");
 
             MarkChanged();
@@ -242,7 +242,7 @@ namespace CaptureTheFlag
             if (!Ready || _stateZdo == null || !_stateZdo.IsValid()) return;
             WorldOps.TakeOwnership(_stateZdo);
             _stateZdo.Persistent = true;   // state persists with the world
-            _stateZdo.Set(Ids.ZdoState, L.Write());
+            _stateZdo.Set(Ids.ZdoState, Ledger.Write());
             _dirty = false;
             _saveTimer = 0f;
         }
@@ -265,7 +265,7 @@ namespace CaptureTheFlag
                 WaitingChests.Add(c);
                 return false;
             }
-            ChestRecord rec = L.Chests[(int)side];
+            ChestRecord rec = Ledger.Chests[(int)side];
             if (rec.Exists && (zdo.GetPosition() - rec.Pos).sqrMagnitude < 4f)
             {
                 WorldOps.TakeOwnership(zdo);
@@ -305,7 +305,7 @@ namespace CaptureTheFlag
                 p.ReadByte(); // kind; the ledger is authoritative
                 named.Add(id);
                 TrackedItem it;
-                if (L.Items.TryGetValue(id, out it) && it.State == ItemState.Carried
+                if (Ledger.Items.TryGetValue(id, out it) && it.State == ItemState.Carried
                     && it.Holder == pid)
                 {
                     it.HolderName = name;
@@ -322,7 +322,7 @@ namespace CaptureTheFlag
                 string id = p.ReadString();
                 Kind kind = (Kind)p.ReadByte();
                 named.Add(id);
-                if (!L.ResetSince2 && Kinds.IsHildir(kind) && !L.Items.ContainsKey(id))
+                if (!Ledger.ResetSince2 && Kinds.IsHildir(kind) && !Ledger.Items.ContainsKey(id))
                 {
                     // held since before 2.0 and never registered; register it
                     // as carried by this player.
@@ -332,7 +332,7 @@ namespace CaptureTheFlag
                         Holder = pid, HolderName = name,
                         Pos = PlayerPos(pid)
                     };
-                    L.Items[id] = reg;
+                    Ledger.Items[id] = reg;
                     Change(reg);
                     Plugin.LogInfo("Registered a pre-2.0 " + Kinds.Label(kind)
                         + " carried by " + name + ".");
@@ -344,7 +344,7 @@ namespace CaptureTheFlag
             }
             // Recreate what the ledger expects them to hold but they lost.
             List<TrackedItem> lost = new List<TrackedItem>();
-            foreach (TrackedItem it in L.Items.Values)
+            foreach (TrackedItem it in Ledger.Items.Values)
             {
                 if (it.State == ItemState.Carried && it.Holder == pid && !named.Contains(it.Id))
                     lost.Add(it);
@@ -382,7 +382,7 @@ namespace CaptureTheFlag
             ZDO cz = peer.m_characterID.IsNone()
                 ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
             List<TrackedItem> held = new List<TrackedItem>();
-            foreach (TrackedItem it in L.Items.Values)
+            foreach (TrackedItem it in Ledger.Items.Values)
             {
                 if (it.State == ItemState.Carried && it.Holder == pid) held.Add(it);
             }
@@ -420,7 +420,7 @@ namespace CaptureTheFlag
                 if (kind == Kind.None || Kinds.Prefab(kind) == null) continue;
 
                 TrackedItem it;
-                L.Items.TryGetValue(id, out it);
+                Ledger.Items.TryGetValue(id, out it);
                 switch (type)
                 {
                     case ReportType.Carried:
@@ -463,7 +463,7 @@ namespace CaptureTheFlag
                             it.State = ItemState.InTeamChest;
                             it.ChestSide = chestSide;
                             it.Holder = 0;
-                            it.Pos = L.Chests[(int)chestSide].Pos;
+                            it.Pos = Ledger.Chests[(int)chestSide].Pos;
                             it.PosKnown = true;
                             Change(it);
                             // taking a flag into the enemy chest is a capture
@@ -483,7 +483,7 @@ namespace CaptureTheFlag
 
                     case ReportType.NewGround:
                     case ReportType.NewGroundOld:
-                        if (it == null && type == ReportType.NewGroundOld && L.ResetSince2)
+                        if (it == null && type == ReportType.NewGroundOld && Ledger.ResetSince2)
                         {
                             // leftover from a 1.0.x match after an admin
                             // reset already moved everything to chests and
@@ -497,7 +497,7 @@ namespace CaptureTheFlag
                                 Id = id, Kind = kind, State = ItemState.Ground,
                                 Pos = pos, DroppedAt = Now, InBase = inBase
                             };
-                            L.Items[id] = it;
+                            Ledger.Items[id] = it;
                             Change(it);
                             Plugin.LogInfo("New " + Kinds.Label(kind) + " on the ground at "
                                 + pos.ToString("0") + ".");
@@ -517,14 +517,14 @@ namespace CaptureTheFlag
                         // A brand-new Hildir item the host only knows as
                         // "someone is carrying it". Register it as theirs so
                         // it is tracked and dropped on them, rather than refused.
-                        if (it == null && Kinds.IsHildir(kind) && !L.ResetSince2)
+                        if (it == null && Kinds.IsHildir(kind) && !Ledger.ResetSince2)
                         {
                             it = new TrackedItem
                             {
                                 Id = id, Kind = kind, State = ItemState.Carried,
                                 Holder = pp.PlayerId, HolderName = pp.Name, Pos = pos
                             };
-                            L.Items[id] = it;
+                            Ledger.Items[id] = it;
                             Change(it);
                         }
                         else if (it == null)
@@ -580,7 +580,7 @@ namespace CaptureTheFlag
             it.State = ItemState.InTeamChest;
             it.ChestSide = home;
             it.Holder = 0;
-            it.Pos = L.Chests[(int)home].Pos;
+            it.Pos = Ledger.Chests[(int)home].Pos;
             it.PosKnown = true;
             Change(it);
 
@@ -591,7 +591,7 @@ namespace CaptureTheFlag
                 {
                     // chest was full: beside the chest on the ground
                     TrackedItem cur;
-                    if (L.Items.TryGetValue(id, out cur)) PutBesideChest(cur, home);
+                    if (Ledger.Items.TryGetValue(id, out cur)) PutBesideChest(cur, home);
                     Flush();
                 });
             return true;
@@ -600,7 +600,7 @@ namespace CaptureTheFlag
         private static void PutBesideChest(TrackedItem it, Side side)
         {
             Vector2 r = UnityEngine.Random.insideUnitCircle.normalized * 1.5f;
-            Vector3 p = L.Chests[(int)side].Pos + new Vector3(r.x, 0.6f, r.y);
+            Vector3 p = Ledger.Chests[(int)side].Pos + new Vector3(r.x, 0.6f, r.y);
             PutOnGround(it, p, true);
             Plugin.LogInfo("The " + Ids.SideName(side)
                 + " Team Chest is full; left " + Kinds.Label(it.Kind) + " beside it.");
@@ -612,7 +612,7 @@ namespace CaptureTheFlag
             double wait = Values.ReturnMinutes * 60.0;
             double now = Now;
             List<TrackedItem> due = null;
-            foreach (TrackedItem it in L.Items.Values)
+            foreach (TrackedItem it in Ledger.Items.Values)
             {
                 if (!Kinds.IsFlag(it.Kind) || it.State != ItemState.Ground) continue;
                 if (it.InBase || now - it.DroppedAt < wait) continue;
@@ -675,7 +675,7 @@ namespace CaptureTheFlag
         {
             // refresh the pins for anything held by someone
             LiveBuffer.Clear();
-            foreach (TrackedItem it in L.Items.Values)
+            foreach (TrackedItem it in Ledger.Items.Values)
             {
                 if (it.State != ItemState.Carried) continue;
                 Vector3 p;
@@ -703,7 +703,7 @@ namespace CaptureTheFlag
 
         internal static void Forget(string id)
         {
-            L.Items.Remove(id);
+            Ledger.Items.Remove(id);
             Changed.Remove(id);
             Removed.Add(id);
             MarkChanged();
@@ -722,7 +722,7 @@ namespace CaptureTheFlag
                 foreach (string id in Changed)
                 {
                     TrackedItem it;
-                    if (L.Items.TryGetValue(id, out it)) recs.Add(it);
+                    if (Ledger.Items.TryGetValue(id, out it)) recs.Add(it);
                 }
                 pkg.Write(recs.Count);
                 foreach (TrackedItem it in recs) View.WriteItem(pkg, it);
@@ -733,8 +733,8 @@ namespace CaptureTheFlag
                 Net.ToAll(Ids.RpcItems, pkg);
             }
 
-            int red = L.Total(Side.Red, Values);
-            int blue = L.Total(Side.Blue, Values);
+            int red = Ledger.Total(Side.Red, Values);
+            int blue = Ledger.Total(Side.Blue, Values);
             if (red != _lastRedTotal || blue != _lastBlueTotal) _stateDirty = true;
             CheckWinner(red, blue);
             if (_stateDirty) BroadcastState();
@@ -742,12 +742,12 @@ namespace CaptureTheFlag
 
         private static void CheckWinner(int red, int blue)
         {
-            if (L.Winner >= 0) return;   // one announcement per match
+            if (Ledger.Winner >= 0) return;   // one announcement per match
             int t = Values.WinTarget;
             bool rw = red >= t, bw = blue >= t;
             if (!rw && !bw) return;
             Side w = rw && bw ? (blue > red ? Side.Blue : Side.Red) : (rw ? Side.Red : Side.Blue);
-            L.Winner = (byte)w;
+            Ledger.Winner = (byte)w;
             MarkChanged();
             _stateDirty = true;
             Net.Announce(Ids.SideName(w) + " wins! " + red + " to " + blue + ". Play continues.");
@@ -758,17 +758,17 @@ namespace CaptureTheFlag
         {
             ZPackage pkg = new ZPackage();
             Values.Write(pkg);
-            pkg.Write(L.RedCaptures);
-            pkg.Write(L.BlueCaptures);
-            pkg.Write(L.RedAdmin);
-            pkg.Write(L.BlueAdmin);
-            pkg.Write(L.StoredValue(Side.Red, Values));
-            pkg.Write(L.StoredValue(Side.Blue, Values));
-            pkg.Write(L.Winner);
+            pkg.Write(Ledger.RedCaptures);
+            pkg.Write(Ledger.BlueCaptures);
+            pkg.Write(Ledger.RedAdmin);
+            pkg.Write(Ledger.BlueAdmin);
+            pkg.Write(Ledger.StoredValue(Side.Red, Values));
+            pkg.Write(Ledger.StoredValue(Side.Blue, Values));
+            pkg.Write(Ledger.Winner);
             for (int i = 0; i < 2; i++)
             {
-                pkg.Write(L.Chests[i].Exists);
-                pkg.Write(L.Chests[i].Pos);
+                pkg.Write(Ledger.Chests[i].Exists);
+                pkg.Write(Ledger.Chests[i].Pos);
             }
             return pkg;
         }
@@ -776,8 +776,8 @@ namespace CaptureTheFlag
         internal static void BroadcastState()
         {
             _stateDirty = false;
-            _lastRedTotal = L.Total(Side.Red, Values);
-            _lastBlueTotal = L.Total(Side.Blue, Values);
+            _lastRedTotal = Ledger.Total(Side.Red, Values);
+            _lastBlueTotal = Ledger.Total(Side.Blue, Values);
             Net.ToAll(Ids.RpcState, StatePackage());
         }
 
@@ -790,8 +790,8 @@ namespace CaptureTheFlag
         {
             ZPackage pkg = new ZPackage();
             pkg.Write(true);
-            pkg.Write(L.Items.Count);
-            foreach (TrackedItem it in L.Items.Values) View.WriteItem(pkg, it);
+            pkg.Write(Ledger.Items.Count);
+            foreach (TrackedItem it in Ledger.Items.Values) View.WriteItem(pkg, it);
             pkg.Write(0);
             if (target == 0) Net.ToAll(Ids.RpcItems, pkg);
             else Net.ToPeer(target, Ids.RpcItems, pkg);
@@ -851,8 +851,8 @@ namespace CaptureTheFlag
 
             Side flagSide = Kinds.FlagSide(it.Kind);
             int value = Values.CaptureValue(flagSide);
-            if (chestSide == Side.Red) L.RedCaptures += value;
-            else L.BlueCaptures += value;
+            if (chestSide == Side.Red) Ledger.RedCaptures += value;
+            else Ledger.BlueCaptures += value;
             SendHome(it, false);
             MarkChanged();
 
@@ -881,13 +881,13 @@ namespace CaptureTheFlag
             string name;
             if (!TryPeerPlayer(sender, out pid, out name))
                 return "Capture failed: the host doesn't know you yet. Try again.";
-            if (!L.Items.TryGetValue(id, out it) || !Kinds.IsFlag(it.Kind))
+            if (!Ledger.Items.TryGetValue(id, out it) || !Kinds.IsFlag(it.Kind))
                 return "That flag isn't part of this match.";
             if (it.State != ItemState.Carried || it.Holder != pid)
                 return "You are not carrying that flag.";
             if (Kinds.FlagSide(it.Kind) == chestSide)
                 return "Your own flag doesn't score here.";
-            ChestRecord rec = L.Chests[(int)chestSide];
+            ChestRecord rec = Ledger.Chests[(int)chestSide];
             if (!rec.Exists || WorldOps.FindChest(chestSide) == null)
                 return "That team chest isn't registered.";
             // Distance is measured from where the host sees the player's
@@ -926,7 +926,7 @@ namespace CaptureTheFlag
                 Reply(sender, "Team chest prefab is not loaded.");
                 return;
             }
-            L.Chests[(int)side] = new ChestRecord { Exists = true, Pos = pos, Rot = rot };
+            Ledger.Chests[(int)side] = new ChestRecord { Exists = true, Pos = pos, Rot = rot };
             MarkChanged();
             Save();
             BroadcastState();
@@ -956,7 +956,7 @@ namespace CaptureTheFlag
                     Vector3 dp = at + new Vector3(r.x, 0.6f, r.y);
                     string iid = ItemIds.IsTracked(item) ? ItemIds.GetId(item) : null;
                     TrackedItem existing;
-                    if (iid != null && L.Items.TryGetValue(iid, out existing))
+                    if (iid != null && Ledger.Items.TryGetValue(iid, out existing))
                         PutOnGround(existing, dp, false);
                     else if (iid == null)
                         WorldOps.CreateGroundItem(item, dp);
@@ -966,7 +966,7 @@ namespace CaptureTheFlag
                 if (dropped > 0)
                     Plugin.LogInfo("Removed team chest dropped " + dropped + " stack(s) on the ground.");
             }
-            L.Chests[(int)side].Exists = false;
+            Ledger.Chests[(int)side].Exists = false;
             WorldOps.ForgetChest(side);
             MarkChanged();
             Save();
@@ -989,7 +989,7 @@ namespace CaptureTheFlag
             switch (op)
             {
                 case AdminOp.Adjust:
-                    if (side == Side.Red) L.RedAdmin += delta; else L.BlueAdmin += delta;
+                    if (side == Side.Red) Ledger.RedAdmin += delta; else Ledger.BlueAdmin += delta;
                     MarkChanged();
                     Reply(sender, Ids.SideName(side) + " adjusted by " + delta + ".");
                     break;
@@ -1021,9 +1021,9 @@ namespace CaptureTheFlag
             TrackedItem it = new TrackedItem
             {
                 Id = id, Kind = kind, State = ItemState.InTeamChest,
-                ChestSide = side, Pos = L.Chests[(int)side].Pos
+                ChestSide = side, Pos = Ledger.Chests[(int)side].Pos
             };
-            L.Items[id] = it;
+            Ledger.Items[id] = it;
             Change(it);
             ChestOps.Edit(side, null,
                 new List<KeyValuePair<string, Kind>> { new KeyValuePair<string, Kind>(id, kind) },
@@ -1042,8 +1042,8 @@ namespace CaptureTheFlag
 
         private static void DoReset(long sender)
         {
-            L.BlueAdmin = L.RedAdmin = L.BlueCaptures = L.RedCaptures = 0;
-            L.Winner = -1; L.ResetSince2 = true;
+            Ledger.BlueAdmin = Ledger.RedAdmin = Ledger.BlueCaptures = Ledger.RedCaptures = 0;
+            Ledger.Winner = -1; Ledger.ResetSince2 = true;
 
             // Every Hildir item of this match goes. Flags are put back in
             // their chests.
@@ -1051,7 +1051,7 @@ namespace CaptureTheFlag
             List<string>[] chestDeletes = { new List<string>(), new List<string>() };
             List<TrackedItem> hildir = new List<TrackedItem>();
             List<TrackedItem> flags = new List<TrackedItem>();
-            foreach (TrackedItem it in L.Items.Values)
+            foreach (TrackedItem it in Ledger.Items.Values)
             {
                 (Kinds.IsHildir(it.Kind) ? hildir : flags).Add(it);
             }
@@ -1123,7 +1123,7 @@ namespace CaptureTheFlag
             if (stone == null) return;
             pos = stone.GetPosition();
             key = Mathf.RoundToInt(pos.x) + "," + Mathf.RoundToInt(pos.y) + "," + Mathf.RoundToInt(pos.z) + ":" + boss;
-            if (L.BossMounts.Contains(key)) return;   // first report wins
+            if (Ledger.BossMounts.Contains(key)) return;   // first report wins
             Vector3 center;
             if (!StartCenter(out center))
             {
@@ -1138,13 +1138,13 @@ namespace CaptureTheFlag
                     + " m from the starting circle (limit 80).");
                 return;
             }
-            L.BossMounts.Add(key);
+            Ledger.BossMounts.Add(key);
             fwd.y = 0f;
             if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.forward;
             fwd.Normalize();
             Vector3 dropAt = WorldOps.OnGround(pos + fwd * 3.5f + Vector3.up, 0.25f);
             TrackedItem it = new TrackedItem { Id = ItemIds.NewId(), Kind = Kind.Brass };
-            L.Items[it.Id] = it;
+            Ledger.Items[it.Id] = it;
             PutOnGround(it, dropAt, false);
             Save();
             Flush();

@@ -40,7 +40,7 @@ internal static class Migration
             WorldOps.TakeOwnership(chest);
             chest.Set(Ids.ZdoTeam, WorldOps.TagOf(side));
 
-            Host.L.Chests[i] = new ChestRecord { Exists = true, Pos = chest.GetPosition(), Rot = chest.GetRotation() };
+            Host.Ledger.Chests[i] = new ChestRecord { Exists = true, Pos = chest.GetPosition(), Rot = chest.GetRotation() };
 
             AdoptContents(side, chest);
             Plugin.LogInfo($"Converted the 1.0 {Ids.SideName(side)} Team Chest at {chest.GetPosition().ToString("0")}.");
@@ -78,10 +78,10 @@ internal static class Migration
 
             // An existing record is reused, so running this twice updates the record and does not
             // duplicate it.
-            if (!Host.L.Items.TryGetValue(id, out TrackedItem track))
+            if (!Host.Ledger.Items.TryGetValue(id, out TrackedItem track))
             {
                 track = new TrackedItem { Id = id, Kind = kind };
-                Host.L.Items[id] = track;
+                Host.Ledger.Items[id] = track;
             }
 
             track.State = ItemState.InTeamChest;

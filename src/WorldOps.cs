@@ -60,7 +60,7 @@ namespace CaptureTheFlag
         internal static ZDO FindChest(Side side)
         {
             // Returns null when no chest is recorded for the side.
-            ChestRecord rec = Host.L.Chests[(int)side];
+            ChestRecord rec = Host.Ledger.Chests[(int)side];
             if (!rec.Exists)
             {
                 return null;

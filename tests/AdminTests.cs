@@ -23,7 +23,7 @@ public class AdminTests : WorldTest
         Assert.Equal("Red Team Chest removed.", Messages.Last());
         Assert.True(chest == null);
         Assert.False(View.Chests[0].Exists);
-        TrackedItem flag = Host.L.Items.Values.Single();
+        TrackedItem flag = Host.Ledger.Items.Values.Single();
         Assert.Equal(ItemState.Ground, flag.State);
         Assert.True((flag.Pos - RedSpot).magnitude < 2f);
         Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => ItemIds.GetId(d.m_itemData) == flag.Id);
@@ -40,7 +40,7 @@ public class AdminTests : WorldTest
         Assert.Equal("Red Team Chest placed.", Ask(400, Ids.RpcPlaceChest, Side.Red, RedSpot));
         Assert.Equal("The Red Team Chest already exists. Remove it first.", Ask(400, Ids.RpcPlaceChest, Side.Red, BlueSpot));
         Assert.Equal("Only a server admin can remove a team chest.", Ask(300, Ids.RpcRemoveChest, Side.Red));
-        Assert.True(Host.L.Chests[0].Exists);
+        Assert.True(Host.Ledger.Chests[0].Exists);
         Assert.Equal("Admin panel is only available to server admins.", Ask(300, Ids.RpcAdmin, AdminOp.Reset, Side.Red, 0));
     }
 
@@ -48,7 +48,7 @@ public class AdminTests : WorldTest
     public void A_team_chest_made_another_way_stays_only_at_the_recorded_spot()
     {
         Start();
-        Host.L.Chests[1] = new ChestRecord { Exists = true, Pos = BlueSpot, Rot = Quaternion.identity };
+        Host.Ledger.Chests[1] = new ChestRecord { Exists = true, Pos = BlueSpot, Rot = Quaternion.identity };
         GameObject prefab = ZNetScene.instance.GetPrefab(Ids.BlueChest);
         GameObject kept = Object.Instantiate(prefab, BlueSpot, Quaternion.identity);
         GameObject stray = Object.Instantiate(prefab, RedSpot, Quaternion.identity);
@@ -121,7 +121,7 @@ public class AdminTests : WorldTest
         while (inv.GetEmptySlots() > 0) inv.AddItem(Vanilla("CapeLinen"));
         Admin.Request(AdminOp.AddFlag, Side.Red, 0);
         Assert.Equal("The Red Team Chest is full.", Messages.Last());
-        Assert.Empty(Host.L.Items);
+        Assert.Empty(Host.Ledger.Items);
     }
 
     [Fact]
@@ -134,12 +134,12 @@ public class AdminTests : WorldTest
         player.RemovePiece(TeamChests.FindLoaded(Side.Blue).GetComponent<Piece>());
         ItemDrop.DropItem(Vanilla(Ids.Brass), 1, RedSpot, Quaternion.identity);
         Engine.Run(1f);
-        Assert.Equal(2, Host.L.Items.Count);
+        Assert.Equal(2, Host.Ledger.Items.Count);
 
         Admin.Request(AdminOp.Reset, Side.Red, 0);
         Engine.Run(0.5f);
         Assert.Equal("Match reset. Removed 1 Hildir chest(s); 0 flag(s) home, 1 left where they are (home chest missing).", Messages.Last());
-        Assert.Equal(ItemState.Ground, Host.L.Items.Values.Single().State);
+        Assert.Equal(ItemState.Ground, Host.Ledger.Items.Values.Single().State);
         Assert.DoesNotContain(Object.FindObjectsOfType<ItemDrop>(), d => ItemIds.KindOf(d.m_itemData) == Kind.Brass);
     }
 

@@ -14,7 +14,7 @@ public class BossTests : WorldTest
         Engine.Run(0.2f);
 
         Mount(stand, trophy);
-        TrackedItem brass = Host.L.Items.Values.Single();
+        TrackedItem brass = Host.Ledger.Items.Values.Single();
         Assert.Equal((Kind.Brass, ItemState.Ground), (brass.Kind, brass.State));
         Assert.Equal(new Vector3(20f, 0.25f, 3.5f), brass.Pos);
         Assert.Contains("Dropped a brass Hildir chest for TrophyTroll at the starting circle.", Log.ToString());
@@ -26,7 +26,7 @@ public class BossTests : WorldTest
         again.Write(Vector3.forward);
         again.Write("TrophyTroll");
         ZRoutedRpc.instance.Receive(World.ServerUid, Ids.RpcBossMount, again);
-        Assert.Single(Host.L.Items);
+        Assert.Single(Host.Ledger.Items);
     }
 
     [Fact]
@@ -38,18 +38,18 @@ public class BossTests : WorldTest
         loaded.m_netViewOverride.GetZDO().Set("item", "TrophyTroll");
         ItemStand far = BossStone(new Vector3(100f, 0f, 0f));
         Engine.Run(0.2f);
-        Assert.Empty(Host.L.BossMounts);
+        Assert.Empty(Host.Ledger.BossMounts);
 
         Mount(far, trophy);
         Assert.Contains("Boss mount ignored: altar is 100.0 m from the starting circle (limit 80).", Log.ToString());
         Game.instance.m_StartLocation = "Meadows";
         ZoneSystem.instance.m_locationInstances.Add(new ZoneSystem.LocationInstance { m_name = "Meadows", m_position = new Vector3(90f, 0f, 0f) });
         Mount(far, trophy);
-        Assert.Single(Host.L.Items);
+        Assert.Single(Host.Ledger.Items);
         Game.instance.m_StartLocation = "Nowhere";
         Mount(BossStone(new Vector3(-20f, 0f, 0f)), trophy);
         Assert.Contains("Boss mount ignored: the starting circle could not be found.", Log.ToString());
-        Assert.Single(Host.L.Items);
+        Assert.Single(Host.Ledger.Items);
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public class BossTests : WorldTest
 
         foreach ((ItemStand stand, GameObject item) in new[] { (unsupported, troll), (supported, troll), (typed, cape), (supported, deer), (unsupported, deer) })
             Mount(stand, item);
-        Assert.Equal(new[] { "0,0,20:TrophyDeer", "0,0,10:TrophyDeer" }, Host.L.BossMounts);
+        Assert.Equal(new[] { "0,0,20:TrophyDeer", "0,0,10:TrophyDeer" }, Host.Ledger.BossMounts);
     }
 
     [Fact]
@@ -81,7 +81,7 @@ public class BossTests : WorldTest
         int op = ask.ReadInt();
         Assert.Equal(red.GetComponent<ZNetView>().GetZDO().m_uid, ask.ReadZDOID());
         Assert.Equal((Side.Red, 0, 1), ((Side)ask.ReadByte(), ask.ReadInt(), ask.ReadInt()));
-        Assert.Equal((Host.L.Items.Keys.Single(), Kind.RedFlag), (ask.ReadString(), (Kind)ask.ReadByte()));
+        Assert.Equal((Host.Ledger.Items.Keys.Single(), Kind.RedFlag), (ask.ReadString(), (Kind)ask.ReadByte()));
         Done(op, true);
         Engine.Run(6f);
         Assert.Empty(red.GetInventory().GetAllItems());
@@ -104,7 +104,7 @@ public class BossTests : WorldTest
         Assert.Single(red.GetInventory().GetAllItems());
 
         red.GetComponent<ZNetView>().GetZDO().SetOwner(300);
-        TrackedItem lying = Host.L.Items["lying"] = new TrackedItem { Id = "lying", Kind = Kind.RedFlag };
+        TrackedItem lying = Host.Ledger.Items["lying"] = new TrackedItem { Id = "lying", Kind = Kind.RedFlag };
         Host.PutOnGround(lying, new Vector3(50f, 0f, 0f), false);
         Admin.Request(AdminOp.Reset, Side.Red, 0);
         Done(LastOp(), true, "lying");

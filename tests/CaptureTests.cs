@@ -25,7 +25,7 @@ public class CaptureTests : WorldTest
         Assert.Equal((1, 1), (View.BlueCaptures, View.Total(Side.Blue)));
         Assert.Empty(player.GetInventory().GetAllItems());
         Assert.Single(red.GetInventory().GetAllItems());
-        Assert.Equal((ItemState.InTeamChest, Side.Red), (Host.L.Items.Values.Single().State, Host.L.Items.Values.Single().ChestSide));
+        Assert.Equal((ItemState.InTeamChest, Side.Red), (Host.Ledger.Items.Values.Single().State, Host.Ledger.Items.Values.Single().ChestSide));
 
         blue.Interact(player, false, true);
         Assert.Equal("You are not carrying a red flag.", Messages.Last());
@@ -39,9 +39,9 @@ public class CaptureTests : WorldTest
         ZNetPeer peer = ZNet.instance.AddPeer(300, 3, BlueSpot);
         Assert.Equal("Capture failed: the host doesn't know you yet. Try again.", Capture("r", Side.Blue));
         GuestHello(NoItems);
-        Host.L.Items["r"] = new TrackedItem { Id = "r", Kind = Kind.RedFlag, State = ItemState.Carried, Holder = 3 };
-        Host.L.Items["b"] = new TrackedItem { Id = "b", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3 };
-        Host.L.Items["x"] = new TrackedItem { Id = "x", Kind = Kind.RedFlag, State = ItemState.Carried, Holder = 9 };
+        Host.Ledger.Items["r"] = new TrackedItem { Id = "r", Kind = Kind.RedFlag, State = ItemState.Carried, Holder = 3 };
+        Host.Ledger.Items["b"] = new TrackedItem { Id = "b", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3 };
+        Host.Ledger.Items["x"] = new TrackedItem { Id = "x", Kind = Kind.RedFlag, State = ItemState.Carried, Holder = 9 };
         Assert.Equal("That flag isn't part of this match.", Capture("none", Side.Blue));
         Assert.Equal("You are not carrying that flag.", Capture("x", Side.Blue));
         Assert.Equal("Your own flag doesn't score here.", Capture("r", Side.Red));
@@ -49,7 +49,7 @@ public class CaptureTests : WorldTest
         Assert.Equal("That flag's home chest doesn't exist yet.", Capture("r", Side.Blue));
         ZDOMan.instance.GetZDO(peer.m_characterID).SetPosition(new Vector3(-10f, 0f, 20f));
         Assert.Equal("You are too far from that chest.", Capture("r", Side.Blue));
-        Assert.Equal((0, 0), (Host.L.RedCaptures, Host.L.BlueCaptures));
+        Assert.Equal((0, 0), (Host.Ledger.RedCaptures, Host.Ledger.BlueCaptures));
     }
 
     [Fact]
@@ -73,12 +73,12 @@ public class CaptureTests : WorldTest
         Host.Values.WinTarget = 5;
         foreach ((int red, int blue, int winner) in new[] { (6, 7, 1), (7, 6, 0), (6, 6, 0) })
         {
-            Host.L.Winner = -1;
-            Host.L.RedAdmin = red;
-            Host.L.BlueAdmin = blue;
+            Host.Ledger.Winner = -1;
+            Host.Ledger.RedAdmin = red;
+            Host.Ledger.BlueAdmin = blue;
             Host.MarkChanged();
             Host.Flush();
-            Assert.Equal(winner, Host.L.Winner);
+            Assert.Equal(winner, Host.Ledger.Winner);
         }
     }
 

@@ -22,8 +22,8 @@ public class CarryTests : WorldTest
         Assert.Equal(new[] { "taken" }, Deleted(sent.Single(c => c.Method == Ids.RpcDelete)));
         Assert.Contains(sent, c => c.Method == Ids.RpcState);
         Assert.True(sent.First(c => c.Method == Ids.RpcItems).Package.ReadBool());
-        Assert.Equal("Guest", Host.L.Items["kept"].HolderName);
-        Assert.Equal((ItemState.Ground, new Vector3(40f, 0f, 0f)), (Host.L.Items["lost"].State, Host.L.Items["lost"].Pos));
+        Assert.Equal("Guest", Host.Ledger.Items["kept"].HolderName);
+        Assert.Equal((ItemState.Ground, new Vector3(40f, 0f, 0f)), (Host.Ledger.Items["lost"].State, Host.Ledger.Items["lost"].Pos));
         Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => ItemIds.GetId(d.m_itemData) == "lost");
     }
 
@@ -33,11 +33,11 @@ public class CarryTests : WorldTest
         Start();
         ZNet.instance.AddPeer(300, 3, Vector3.zero);
         GuestHello(NoItems, ("old", Kind.Silver));
-        Assert.Equal((ItemState.Carried, 3L), (Host.L.Items["old"].State, Host.L.Items["old"].Holder));
+        Assert.Equal((ItemState.Carried, 3L), (Host.Ledger.Items["old"].State, Host.Ledger.Items["old"].Holder));
 
-        Host.L.ResetSince2 = true;
+        Host.Ledger.ResetSince2 = true;
         GuestHello(NoItems, ("older", Kind.Bronze));
-        Assert.False(Host.L.Items.ContainsKey("older"));
+        Assert.False(Host.Ledger.Items.ContainsKey("older"));
         Assert.Equal(new[] { "older" }, Deleted(ZRoutedRpc.instance.Sent.Last(c => c.Method == Ids.RpcDelete)));
     }
 
@@ -63,21 +63,21 @@ public class CarryTests : WorldTest
         ItemDrop ground = ItemDrop.DropItem(Vanilla(Ids.Brass), 1, RedSpot, Quaternion.identity);
         Engine.Run(0.5f);
         string brass = ItemIds.GetId(ground.m_itemData);
-        Assert.Equal(ItemState.Ground, Host.L.Items[brass].State);
+        Assert.Equal(ItemState.Ground, Host.Ledger.Items[brass].State);
 
         player.Pickup(ground);
         Engine.Run(0.5f);
-        Assert.Equal((ItemState.Carried, 1L), (Host.L.Items[brass].State, Host.L.Items[brass].Holder));
+        Assert.Equal((ItemState.Carried, 1L), (Host.Ledger.Items[brass].State, Host.Ledger.Items[brass].Holder));
 
         ItemDrop dropped = player.DropItem(player.GetInventory().GetAllItems().Single());
         Engine.Run(0.5f);
-        Assert.Equal((ItemState.Ground, dropped.transform.position), (Host.L.Items[brass].State, Host.L.Items[brass].Pos));
+        Assert.Equal((ItemState.Ground, dropped.transform.position), (Host.Ledger.Items[brass].State, Host.Ledger.Items[brass].Pos));
 
         player.Pickup(Object.FindObjectsOfType<ItemDrop>().Single(d => d.m_itemData.m_customData.ContainsValue(brass)));
         Engine.Run(0.5f);
         Assert.True(red.GetInventory().MoveItemToThis(player.GetInventory(), player.GetInventory().GetAllItems().Single()));
         Engine.Run(0.5f);
-        Assert.Equal((ItemState.InTeamChest, Side.Red), (Host.L.Items[brass].State, Host.L.Items[brass].ChestSide));
+        Assert.Equal((ItemState.InTeamChest, Side.Red), (Host.Ledger.Items[brass].State, Host.Ledger.Items[brass].ChestSide));
         Assert.Equal(1, View.RedStored);
 
         // A blue flag taken out of its chest and put into the red one goes home.
@@ -86,10 +86,10 @@ public class CarryTests : WorldTest
         ItemDrop.ItemData flag = blue.GetInventory().GetAllItems().Single();
         player.GetInventory().MoveItemToThis(blue.GetInventory(), flag);
         Engine.Run(0.5f);
-        Assert.Equal(ItemState.Carried, Host.L.Items[ItemIds.GetId(flag)].State);
+        Assert.Equal(ItemState.Carried, Host.Ledger.Items[ItemIds.GetId(flag)].State);
         red.GetInventory().MoveItemToThis(player.GetInventory(), flag);
         Engine.Run(0.5f);
-        Assert.Equal((ItemState.InTeamChest, Side.Blue), (Host.L.Items[ItemIds.GetId(flag)].State, Host.L.Items[ItemIds.GetId(flag)].ChestSide));
+        Assert.Equal((ItemState.InTeamChest, Side.Blue), (Host.Ledger.Items[ItemIds.GetId(flag)].State, Host.Ledger.Items[ItemIds.GetId(flag)].ChestSide));
         Assert.Single(blue.GetInventory().GetAllItems());
         Assert.Single(red.GetInventory().GetAllItems());
 
@@ -97,10 +97,10 @@ public class CarryTests : WorldTest
         player.GetInventory().AddItem(Vanilla(Ids.Silver));
         Engine.Run(0.5f);
         string silver = ItemIds.GetId(player.GetInventory().GetAllItems().Single());
-        Assert.Equal((ItemState.Carried, Kind.Silver), (Host.L.Items[silver].State, Host.L.Items[silver].Kind));
+        Assert.Equal((ItemState.Carried, Kind.Silver), (Host.Ledger.Items[silver].State, Host.Ledger.Items[silver].Kind));
         player.GetInventory().RemoveItem(player.GetInventory().GetAllItems().Single());
         Engine.Run(1.5f);
-        Assert.Equal(ItemState.Ground, Host.L.Items[silver].State);
+        Assert.Equal(ItemState.Ground, Host.Ledger.Items[silver].State);
         Assert.Contains("Silver chest " + silver + " vanished from Admin's game; recreated it on the ground there.", Log.ToString());
     }
 
@@ -158,7 +158,7 @@ public class CarryTests : WorldTest
         ZNet.instance.AddPeer(300, 3, Vector3.zero);
         GuestHello(NoItems);
         Record("theirs", Kind.RedFlag, 9);
-        Host.L.ResetSince2 = true;
+        Host.Ledger.ResetSince2 = true;
 
         ZPackage records = new ZPackage();
         foreach ((ReportType type, string id, Kind kind) in new[] { (ReportType.Carried, "theirs", Kind.RedFlag),
@@ -177,12 +177,12 @@ public class CarryTests : WorldTest
         ZRoutedRpc.instance.Receive(300, Ids.RpcReport, report);
 
         Assert.Equal(new[] { "theirs", "unknown", "old" }, Deleted(ZRoutedRpc.instance.Sent.Last(c => c.Method == Ids.RpcDelete)));
-        Assert.Equal(9, Host.L.Items["theirs"].Holder);
-        Assert.Equal(new[] { "theirs" }, Host.L.Items.Keys);
+        Assert.Equal(9, Host.Ledger.Items["theirs"].Holder);
+        Assert.Equal(new[] { "theirs" }, Host.Ledger.Items.Keys);
     }
 
     private static TrackedItem Record(string id, Kind kind, long holder) =>
-        Host.L.Items[id] = new TrackedItem { Id = id, Kind = kind, State = ItemState.Carried, Holder = holder };
+        Host.Ledger.Items[id] = new TrackedItem { Id = id, Kind = kind, State = ItemState.Carried, Holder = holder };
 
     private static string[] Deleted(ZRoutedRpc.Call delete)
     {

@@ -14,15 +14,15 @@ public class GroundTests : WorldTest
         ItemDrop hildir = ItemDrop.DropItem(Vanilla(Ids.Brass), 1, RedSpot, Quaternion.identity);
         ItemDrop idless = ItemDrop.DropItem(Vanilla(Ids.RedFlag), 1, RedSpot, Quaternion.identity);
         ItemDrop ghost = ItemDrop.DropItem(ItemIds.Make(Kind.Bronze, "ghost"), 1, RedSpot, Quaternion.identity);
-        Host.L.Items["unseen"] = new TrackedItem { Id = "unseen", Kind = Kind.BlueFlag, State = ItemState.Ground, PosKnown = false };
+        Host.Ledger.Items["unseen"] = new TrackedItem { Id = "unseen", Kind = Kind.BlueFlag, State = ItemState.Ground, PosKnown = false };
         Host.BroadcastFullItems(0);
         WorldOps.CreateGroundItem(Kind.BlueFlag, "unseen", Far);
         Engine.Run(1f);
 
-        Assert.Equal(ItemState.Ground, Host.L.Items[ItemIds.GetId(hildir.m_itemData)].State);
+        Assert.Equal(ItemState.Ground, Host.Ledger.Items[ItemIds.GetId(hildir.m_itemData)].State);
         Assert.True(idless == null);
         Assert.Contains("Removing a flag without an id.", Log.ToString());
-        Assert.Equal((true, Far), (Host.L.Items["unseen"].PosKnown, Host.L.Items["unseen"].Pos));
+        Assert.Equal((true, Far), (Host.Ledger.Items["unseen"].PosKnown, Host.Ledger.Items["unseen"].Pos));
         Assert.True(ghost != null);
         Engine.Run(6f);
         Assert.True(ghost == null);
@@ -64,7 +64,7 @@ public class GroundTests : WorldTest
         player.DropItem(player.GetInventory().GetAllItems().Single());
         player.transform.position = RedSpot;
         Engine.Run(0.5f);
-        TrackedItem flag = Host.L.Items.Values.Single();
+        TrackedItem flag = Host.Ledger.Items.Values.Single();
         Assert.Equal(ItemState.Ground, flag.State);
 
         Engine.Run(91f, 0.1f);
@@ -104,15 +104,15 @@ public class GroundTests : WorldTest
         player.GetInventory().AddItem(Vanilla("CapeLinen"));
         player.OnDeath();
         Engine.Run(0.5f);
-        Assert.Equal(ItemState.Ground, Host.L.Items["a"].State);
-        Assert.True((Host.L.Items["a"].Pos - player.transform.position).magnitude < 1f);
+        Assert.Equal(ItemState.Ground, Host.Ledger.Items["a"].State);
+        Assert.True((Host.Ledger.Items["a"].Pos - player.transform.position).magnitude < 1f);
         Container grave = Object.FindObjectsOfType<Container>().Single();
         Assert.Equal("CapeLinen", grave.GetInventory().GetAllItems().Single().m_dropPrefab.name);
 
         Carry(player, "b");
         player.CreateTombStone();
         Engine.Run(0.5f);
-        Assert.Equal(ItemState.Ground, Host.L.Items["b"].State);
+        Assert.Equal(ItemState.Ground, Host.Ledger.Items["b"].State);
     }
 
     [Fact]
@@ -137,12 +137,12 @@ public class GroundTests : WorldTest
         Start();
         ZNetPeer peer = ZNet.instance.AddPeer(300, 3, Far);
         GuestHello(NoItems);
-        Host.L.Items["a"] = new TrackedItem { Id = "a", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3 };
+        Host.Ledger.Items["a"] = new TrackedItem { Id = "a", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3 };
 
         ZNet.instance.Disconnect(peer);
         Engine.Run(0.5f);
-        Assert.Equal(ItemState.Ground, Host.L.Items["a"].State);
-        Assert.True((Host.L.Items["a"].Pos - Far).magnitude < 1.5f);
+        Assert.Equal(ItemState.Ground, Host.Ledger.Items["a"].State);
+        Assert.True((Host.Ledger.Items["a"].Pos - Far).magnitude < 1.5f);
         Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => ItemIds.GetId(d.m_itemData) == "a");
         Assert.Contains("A player left carrying 1 item(s); dropped them where they stood.", Log.ToString());
     }
@@ -150,7 +150,7 @@ public class GroundTests : WorldTest
     /// <summary>A red flag of the match, on the ground at a spot since now.</summary>
     private static TrackedItem Lying(string id, Vector3 at)
     {
-        TrackedItem it = Host.L.Items[id] = new TrackedItem { Id = id, Kind = Kind.RedFlag };
+        TrackedItem it = Host.Ledger.Items[id] = new TrackedItem { Id = id, Kind = Kind.RedFlag };
         Host.PutOnGround(it, at, false);
         return it;
     }
@@ -159,10 +159,10 @@ public class GroundTests : WorldTest
     private static void Carry(Player player, string id)
     {
         ItemDrop drop = ItemDrop.DropItem(ItemIds.Make(Kind.Silver, id), 1, player.transform.position, Quaternion.identity);
-        Host.L.Items[id] = new TrackedItem { Id = id, Kind = Kind.Silver, State = ItemState.Ground };
+        Host.Ledger.Items[id] = new TrackedItem { Id = id, Kind = Kind.Silver, State = ItemState.Ground };
         Engine.Run(0.5f);
         player.Pickup(drop);
         Engine.Run(0.5f);
-        Assert.Equal(ItemState.Carried, Host.L.Items[id].State);
+        Assert.Equal(ItemState.Carried, Host.Ledger.Items[id].State);
     }
 }

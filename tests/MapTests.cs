@@ -38,7 +38,7 @@ public class MapTests : WorldTest
         Container red = BuildChest(Side.Red, RedSpot);
         ItemDrop brass = ItemDrop.DropItem(Vanilla(Ids.Brass), 1, new Vector3(30f, 0f, 0f), Quaternion.identity);
         ZNetPeer peer = ZNet.instance.AddPeer(300, 3, new Vector3(0f, 0f, 50f));
-        Host.L.Items["b"] = new TrackedItem { Id = "b", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3, Pos = new Vector3(0f, 0f, 50f) };
+        Host.Ledger.Items["b"] = new TrackedItem { Id = "b", Kind = Kind.BlueFlag, State = ItemState.Carried, Holder = 3, Pos = new Vector3(0f, 0f, 50f) };
         GuestHello(new[] { ("b", Kind.BlueFlag) });
         Engine.Run(1f);
 

@@ -86,7 +86,7 @@ public class RecordTests : WorldTest
 
         ZDO state = StateZdos().Single();
         Assert.Equal(broken, state.GetByteArray("ctf_state_unreadable"));
-        Assert.Equal(0, Host.L.RedCaptures);
+        Assert.Equal(0, Host.Ledger.RedCaptures);
         Assert.Contains("The saved match state could not be read", Log.ToString());
     }
 
@@ -101,7 +101,7 @@ public class RecordTests : WorldTest
         Engine.Run(0.5f);
 
         Assert.Single(StateZdos());
-        Assert.Equal(3, Host.L.RedAdmin);
+        Assert.Equal(3, Host.Ledger.RedAdmin);
         Assert.Contains("Repaired the world-state object saved by 2.0.0.", Log.ToString());
         Assert.Contains("Removed 1 duplicate world-state object(s).", Log.ToString());
     }
@@ -117,14 +117,14 @@ public class RecordTests : WorldTest
 
         Assert.EndsWith("Red 6, Blue 3 (converted from 1.0.x).", Log.ToString().Split('\n').First(l => l.Contains("Match state loaded")).Trim());
         Assert.Contains("2 item(s) registered, 2 invalid flag(s) removed.", Log.ToString());
-        Assert.Equal(new Vector3(20f, 0f, 0f), Host.L.Chests[0].Pos);
+        Assert.Equal(new Vector3(20f, 0f, 0f), Host.Ledger.Chests[0].Pos);
         Assert.Equal("red", chest.GetString(Ids.ZdoTeam));
-        Assert.Equal(new[] { Kind.RedFlag, Kind.Brass }, Host.L.Items.Values.Select(i => i.Kind).OrderBy(k => k));
-        Assert.All(Host.L.Items.Values, i => Assert.Equal(ItemState.InTeamChest, i.State));
+        Assert.Equal(new[] { Kind.RedFlag, Kind.Brass }, Host.Ledger.Items.Values.Select(i => i.Kind).OrderBy(k => k));
+        Assert.All(Host.Ledger.Items.Values, i => Assert.Equal(ItemState.InTeamChest, i.State));
         Inventory stored = WorldOps.ReadChest(Side.Red, chest);
         Assert.Equal(2, stored.GetAllItems().Count);
         Assert.All(stored.GetAllItems(), i => Assert.NotNull(ItemIds.GetId(i)));
-        Assert.False(Host.L.Migrated1x);
+        Assert.False(Host.Ledger.Migrated1x);
     }
 
     private static ZDO StateZdo(int prefab) => ZDOMan.instance.CreateNewZDO(Vector3.zero, prefab);
